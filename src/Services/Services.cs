@@ -1,0 +1,986 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Windows;
+using SolleTec.Base;
+using SolleTec.Engine;
+using SolleTec.Localization;
+using SolleTec.Native;
+
+namespace SolleTec.Services
+{
+ /// <summary>
+ /// Checks once per process that the native libraries beside the executable can be loaded, and
+ /// keeps the per-library results for reports.
+ /// </summary>
+ public static class DllDiagnosticsService
+ {
+ /// <summary>
+ /// Not locked, so two threads calling first at the same time can both run the checks.
+ /// </summary>
+ private static bool _diagnosticsRun =
+false;
+ private static List<
+DllStatus
+>
+_dllStatuses
+=
+new
+List<
+DllStatus
+>();
+ public class DllStatus
+ {
+ public string
+DllName
+ {
+ get;
+ set
+;
+ }
+public
+string
+DllPath
+ {
+ get;
+ set
+;
+ }
+public
+bool
+FileExists
+ {
+ get;
+ set
+;
+ }
+public
+bool
+IsAvailable
+ {
+ get;
+ set
+;
+ }
+public
+string
+ErrorMessage
+ {
+ get;
+ set
+;
+ }
+public override
+string
+ToString
+(
+)
+ {
+ string
+status
+=
+IsAvailable
+?
+Localizer
+.
+Get
+(
+"DllDiagnosticsStatusAvailable"
+)
+:
+Localizer
+.
+Format
+(
+"DllDiagnosticsStatusNotAvailableFormat"
+,
+ErrorMessage
+)
+;
+return
+Localizer
+.
+Format
+(
+"DllDiagnosticsStatusLineFormat"
+,
+DllName
+,
+status
+)
+;
+ }
+}
+/// <summary>
+/// Runs only once; later calls return at once, even with a different showMessageOnError.
+/// </summary>
+public static void
+RunStartupDiagnostics
+(
+bool
+showMessageOnError
+=
+true
+)
+ {
+ if
+(
+_diagnosticsRun
+)
+ {
+ return
+;
+ }
+// Set before the checks so a failure inside them is not retried on every status query.
+_diagnosticsRun
+=
+true
+;
+LoggingService
+.
+LogInfo
+(
+"Running DLL diagnostics..."
+,
+"DllDiagnosticsService"
+)
+;
+// Each check pairs a file name with its wrapper's own load test; adding a native library means
+// adding one entry here.
+_dllStatuses
+=
+new
+List<
+DllStatus
+>
+(
+)
+{ CheckDll
+(
+"Peldano Scanner.dll"
+,
+(
+)
+=>
+NativeScanner
+.
+IsDllAvailable
+(
+)
+)
+,
+CheckDll
+(
+"PeldanoSystemCheck.dll"
+,
+(
+)
+=>
+SystemCheckWrapper
+.
+IsDllAvailable
+(
+)
+)
+,
+CheckDll
+(
+"SystemOptimizer.dll"
+,
+(
+)
+=>
+SystemOptimizerWrapper
+.
+IsDllAvailable
+(
+)
+)
+}
+;
+var
+unavailableDlls
+=
+_dllStatuses
+.
+Where
+(
+d
+=>
+!
+d
+.
+IsAvailable
+)
+.
+ToList
+(
+)
+;
+int
+totalDlls
+=
+_dllStatuses
+.
+Count
+;
+int
+availableDlls
+=
+totalDlls
+-
+unavailableDlls
+.
+Count
+;
+LoggingService
+.
+LogInfo
+(
+$"DLL Diagnostics Complete: {availableDlls}/{totalDlls} DLLs available"
+,
+"DllDiagnosticsService"
+)
+;
+if
+(
+unavailableDlls
+.
+Any
+(
+)
+)
+ {
+ string
+dllList
+=
+string
+.
+Join
+(
+Environment
+.
+NewLine
+,
+unavailableDlls
+.
+Select
+(
+d
+=>
+Localizer
+.
+Format
+(
+"DllDiagnosticsMissingComponentItemFormat"
+,
+d
+.
+DllName
+)
+)
+)
+;
+LoggingService
+.
+LogWarning
+(
+Localizer
+.
+Format
+(
+"DllDiagnosticsMissingComponentsMessageFormat"
+,
+unavailableDlls
+.
+Count
+,
+dllList
+)
+,
+"DllDiagnosticsService"
+)
+;
+// The dialog is a yes/no prompt; the detailed report opens only when the user confirms.
+if
+(
+showMessageOnError
+&&
+MessageBoxService
+.
+ShowConfirmation
+(
+Localizer
+.
+Format
+(
+"DllDiagnosticsMissingComponentsPromptFormat"
+,
+unavailableDlls
+.
+Count
+,
+dllList
+)
+,
+Localizer
+.
+Get
+(
+"DllDiagnosticsMissingComponentsTitle"
+)
+)
+)
+ {
+ ShowDetailedDiagnostics
+(
+)
+;
+ }
+ }
+ else
+ {
+ LoggingService
+.
+LogInfo
+(
+"All native DLLs are available"
+,
+"DllDiagnosticsService"
+)
+;
+ }
+ }
+/// <summary>
+/// File presence and loadability are tested separately so the message can tell a missing file from
+/// one that exists but will not load.
+/// </summary>
+private static
+DllStatus
+CheckDll
+(
+string
+dllName
+,
+Func
+<
+bool
+>
+availabilityCheck
+)
+ {
+string
+baseDir
+=
+AppDomain
+.
+CurrentDomain
+.
+BaseDirectory
+;
+string
+dllPath
+=
+Path
+.
+Combine
+(
+baseDir
+,
+dllName
+)
+;
+bool
+fileExists
+=
+File
+.
+Exists
+(
+dllPath
+)
+;
+bool
+isAvailable
+=
+false
+;
+string
+errorMessage
+=
+string
+.
+Empty
+;
+try
+ {
+ // When the check succeeds, the error message stays empty.
+ isAvailable
+=
+availabilityCheck
+(
+)
+;
+ if
+(
+!
+isAvailable
+&&
+fileExists
+)
+ {
+ errorMessage
+=
+Localizer
+.
+Get
+(
+"DllDiagnosticsErrorLoadFailed"
+)
+;
+ }
+ else if
+(
+!
+isAvailable
+&&
+!
+fileExists
+)
+ {
+ errorMessage
+=
+Localizer
+.
+Get
+(
+"DllDiagnosticsErrorNotFound"
+)
+;
+ }
+ }
+catch
+(
+Exception
+ex
+)
+ {
+ // A throwing check counts as unavailable, and the exception text goes into the message shown to
+ // the user.
+ errorMessage
+=
+Localizer
+.
+Format
+(
+"DllDiagnosticsErrorCheckFailedFormat"
+,
+ex
+.
+Message
+)
+;
+LoggingService
+.
+LogError
+(
+"Failed to check "
++
+dllName
+,
+"DllDiagnosticsService"
+,
+ex
+)
+;
+ }
+return
+new
+DllStatus
+{ DllName
+=
+dllName
+,
+DllPath
+=
+dllPath
+,
+FileExists
+=
+fileExists
+,
+IsAvailable
+=
+isAvailable
+,
+ErrorMessage
+=
+errorMessage
+}
+;
+ }
+/// <summary>
+/// Runs the checks silently on first use, so callers never get an empty list only because startup
+/// diagnostics were skipped.
+/// </summary>
+public static
+List<
+DllStatus
+>
+GetDllStatuses
+(
+)
+ {
+ if
+(
+!
+_diagnosticsRun
+)
+ {
+RunStartupDiagnostics
+(
+showMessageOnError
+:
+false
+)
+;
+ }
+return
+_dllStatuses
+;
+ }
+public static bool
+AreAllDllsAvailable
+(
+)
+ {
+ if
+(
+!
+_diagnosticsRun
+)
+ {
+RunStartupDiagnostics
+(
+showMessageOnError
+:
+false
+)
+;
+ }
+return
+_dllStatuses
+.
+All
+(
+d
+=>
+d
+.
+IsAvailable
+)
+;
+ }
+public static void
+ShowDetailedDiagnostics
+(
+)
+ {
+string
+details
+=
+Localizer
+.
+Get
+(
+"DllDiagnosticsReportTitle"
+)
++
+Environment
+.
+NewLine
+;
+// The 50 equals signs underline the report title.
+details +=
+new string
+(
+'='
+,
+50
+)
++
+Environment
+.
+NewLine
++
+Environment
+.
+NewLine
+;
+foreach
+(
+var
+status
+in
+_dllStatuses
+)
+ {
+details +=
+Localizer
+.
+Format
+(
+"DllDiagnosticsReportDllFormat"
+,
+status
+.
+DllName
+)
++
+Environment
+.
+NewLine
+;
+details +=
+Localizer
+.
+Format
+(
+"DllDiagnosticsReportLocationFormat"
+,
+status
+.
+DllPath
+)
++
+Environment
+.
+NewLine
+;
+details +=
+Localizer
+.
+Format
+(
+"DllDiagnosticsReportFileExistsFormat"
+,
+status
+.
+FileExists
+?
+Localizer
+.
+Get
+(
+"CommonYes"
+)
+:
+Localizer
+.
+Get
+(
+"CommonNo"
+)
+)
++
+Environment
+.
+NewLine
+;
+details +=
+Localizer
+.
+Format
+(
+"DllDiagnosticsReportLoadableFormat"
+,
+status
+.
+IsAvailable
+?
+Localizer
+.
+Get
+(
+"CommonYes"
+)
+:
+Localizer
+.
+Get
+(
+"CommonNo"
+)
+)
++
+Environment
+.
+NewLine
+;
+ if
+(
+!
+status
+.
+IsAvailable
+)
+ {
+details +=
+Localizer
+.
+Format
+(
+"DllDiagnosticsReportErrorFormat"
+,
+status
+.
+ErrorMessage
+)
++
+Environment
+.
+NewLine
+;
+ }
+details +=
+Environment
+.
+NewLine
+;
+ }
+details +=
+Localizer
+.
+Get
+(
+"DllDiagnosticsReportRecommendationTitle"
+)
++
+Environment
+.
+NewLine
+;
+ // This also runs the checks silently if needed, but by then the list above has already been
+ // printed from the same results.
+ if
+(
+AreAllDllsAvailable
+(
+)
+)
+ {
+details +=
+Localizer
+.
+Get
+(
+"DllDiagnosticsReportAllOk"
+)
+;
+ }
+ else
+ {
+ details +=
+Localizer
+.
+Get
+(
+"DllDiagnosticsReportStep1"
+)
++
+Environment
+.
+NewLine
+;
+ details +=
+Localizer
+.
+Get
+(
+"DllDiagnosticsReportStep2"
+)
++
+Environment
+.
+NewLine
+;
+ details +=
+Localizer
+.
+Get
+(
+"DllDiagnosticsReportStep3"
+)
++
+Environment
+.
+NewLine
+;
+ details +=
+Localizer
+.
+Get
+(
+"DllDiagnosticsReportStep4"
+)
+;
+ }
+MessageBoxService
+.
+ShowInfo
+(
+details
+,
+Localizer
+.
+Get
+(
+"DllDiagnosticsReportTitle"
+)
+)
+;
+LoggingService
+.
+LogInfo
+(
+"Displayed detailed DLL diagnostics to user"
+,
+"DllDiagnosticsService"
+)
+;
+ }
+public static string
+GetDiagnosticsSummary
+(
+)
+ {
+ if
+(
+!
+_diagnosticsRun
+)
+ {
+RunStartupDiagnostics
+(
+showMessageOnError
+:
+false
+)
+;
+ }
+int
+available
+=
+_dllStatuses
+.
+Count
+(
+d
+=>
+d
+.
+IsAvailable
+)
+;
+int
+total
+=
+_dllStatuses
+.
+Count
+;
+// Only the case where every library loads counts as OK; with zero libraries, 0 of 0 also counts as
+// OK.
+string
+statusKey
+=
+available
+==
+total
+?
+"DllDiagnosticsSummaryOk"
+:
+"DllDiagnosticsSummaryWarning"
+;
+return
+Localizer
+.
+Format
+(
+"DllDiagnosticsSummaryFormat"
+,
+Localizer
+.
+Get
+(
+statusKey
+)
+,
+available
+,
+total
+)
+;
+ }
+public static void
+ShowRepairInstructions
+(
+)
+ {
+string
+baseDir
+=
+AppDomain
+.
+CurrentDomain
+.
+BaseDirectory
+;
+MessageBoxService
+.
+ShowInfo
+(
+Localizer
+.
+Format
+(
+"DllDiagnosticsRepairInstructionsMessageFormat"
+,
+baseDir
+,
+Localizer
+.
+Get
+(
+"ContactSupportEmailAddress"
+)
+,
+Localizer
+.
+Get
+(
+"ContactSupportPhoneDisplay"
+)
+)
+,
+Localizer
+.
+Get
+(
+"DllDiagnosticsRepairInstructionsTitle"
+)
+)
+;
+LoggingService
+.
+LogInfo
+(
+"Displayed repair instructions to user"
+,
+"DllDiagnosticsService"
+)
+;
+ }
+ }
+}
