@@ -7,7 +7,7 @@ namespace SolleTec.Services
 {
     public static class SettingsService
     {
-        private static readonly string SettingsFilePath = Path.Combine(
+        internal static readonly string SettingsFilePath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "SolleTec",
             "user_settings.json");
