@@ -723,7 +723,7 @@ namespace SolleTec.Services
                     { "report", new
                         {
                             records = threatDetails,
-                            summary = SolleTec.Localization.Localizer.Format("ProtectionScanSummaryFormat", snapshot.FilesScanned, snapshot.ThreatsFound)
+                            summary = SolleTec.Localization.Localizer.Format("ProtectionScanSummaryFormat", normalizedScanType, snapshot.FilesScanned, snapshot.ThreatsFound)
                         }
                     }
                 };
