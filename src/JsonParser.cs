@@ -143,20 +143,3 @@ public static class LanguageManager
         }
     }
 }
-
-public class ScanResult
-{
-    public string FileName { get; set; }
-    public string Size { get; set; }
-    public string Path { get; set; }
-    public string Status { get; set; }
-    public bool IsInfected { get; set; }
-    public string VirusLevel { get; set; }
-
-    public string TehditAdi { get; set; }
-    public string TehditTuru { get; set; }
-    public string TaramaMotoru { get; set; }
-    public string Veritabani { get; set; }
-    public string TaramaDetayi { get; set; }
-    
-}

@@ -507,7 +507,7 @@ namespace SolleTec
                         Localizer.Get("UsbNotificationScanStartedTitle"),
                         Localizer.Format("UsbMtpScanStartedMessageFormat", deviceName),
                         NotificationType.Info,
-                        showPopup: true,
+                        showToast: true,
                         priority: NotificationPriority.Normal);
 
                     // This scans every connected MTP device, not only the one that raised the
@@ -525,7 +525,7 @@ namespace SolleTec
                             summary.FilesScanned,
                             summary.ThreatsFound),
                         type,
-                        showPopup: true,
+                        showToast: true,
                         priority: priority);
                 }
                 catch (Exception ex)

@@ -583,7 +583,6 @@ namespace SolleTec.Controls
                     Localizer.Get("WindowsVulnerabilityScanTitle"),
                     txtWindowsVulnStatus.Text,
                     SolleTec.Models.NotificationType.SystemAlert,
-                    isSystemNotification: true,
                     priority: SolleTec.Models.NotificationPriority.High);
             }
             catch (Exception ex)

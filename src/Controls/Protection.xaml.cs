@@ -1479,7 +1479,7 @@ namespace SolleTec.Controls
 
                 if (kalicilar.Count > 0)
                 {
-                    string list = string.Join("\n", kalicilar.Select(k => "• " + k.Kayit.Ozet + "\n   → " + k.Yol));
+                    string list = string.Join("\n", kalicilar.Select(k => "• " + k.Kayit.Ozet + "\n   → " + k.FilePath));
                     if (MessageBoxService.ShowConfirmation(Localizer.Format("KaliciTehditOnayFormat", kalicilar.Count, list),
                         Localizer.Get("KaliciTehditBaslik")))
                     {
@@ -1492,7 +1492,7 @@ namespace SolleTec.Controls
                             if (sonuc.Basarili) tamam++;
                         }
                         NotificationService.Instance.AddNotification(Localizer.Get("KaliciTehditBaslik"),
-                            Localizer.Format("KaliciTehditSonucFormat", tamam, kalicilar.Count, KalicilikTemizleyici.YedekDizini));
+                            Localizer.Format("KaliciTehditSonucFormat", tamam, kalicilar.Count, KalicilikTemizleyici.YedekDizini), SolleTec.Models.NotificationType.Info);
                     }
                 }
 

@@ -148,15 +148,15 @@ namespace SolleTec.Engine
                     if (ad != "Default" &&
                         !ad.StartsWith ("Profile ", System.StringComparison.OrdinalIgnoreCase))
                         continue;
-                    yield return new KlasorHedefi (Path.Combine (profil, @"Cache\Cache_Data"));
-                    yield return new KlasorHedefi (Path.Combine (profil, "Code Cache"));
-                    yield return new KlasorHedefi (Path.Combine (profil, "GPUCache"));
+                    yield return new KlasorHedefi (Path.Combine (profil, @"Cache\Cache_Data"), TimeSpan.Zero);
+                    yield return new KlasorHedefi (Path.Combine (profil, "Code Cache"), TimeSpan.Zero);
+                    yield return new KlasorHedefi (Path.Combine (profil, "GPUCache"), TimeSpan.Zero);
                 }
             }
             // The Opera cache is yielded even if it does not exist, because Dosyalar returns
             // nothing for a missing folder.
             yield return new KlasorHedefi (
-                Path.Combine (yerel, @"Opera Software\Opera Stable\Cache"));
+                Path.Combine (yerel, @"Opera Software\Opera Stable\Cache"), TimeSpan.Zero);
             string firefox = Path.Combine (yerel, @"Mozilla\Firefox\Profiles");
             if (Directory.Exists (firefox))
             {
@@ -172,7 +172,7 @@ namespace SolleTec.Engine
                     profiller = System.Array.Empty<string> ();
                 }
                 foreach (string profil in profiller)
-                    yield return new KlasorHedefi (Path.Combine (profil, "cache2"));
+                    yield return new KlasorHedefi (Path.Combine (profil, "cache2"), TimeSpan.Zero);
             }
         }
 

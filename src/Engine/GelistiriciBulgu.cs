@@ -1,5 +1,14 @@
 namespace SolleTec.Engine
 {
+    /// <summary>How serious a finding is; the quick scan leaves Notu findings out.</summary>
+    public enum BulguSeviye
+    {
+        Notu,
+        Bilgi,
+        Uyari,
+        Yuksek
+    }
+
     /// <summary>Salt-okunur sistem denetimi bulgusu.</summary>
     public sealed class GelistiriciBulgu
     {

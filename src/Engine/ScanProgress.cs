@@ -2,6 +2,14 @@ using System;
 
 namespace SolleTec.Engine
 {
+    // The phase a scan reports: files are first counted, then scanned.
+    public enum ScanPhase
+    {
+        Enumerating,
+        Scanning,
+        Completed
+    }
+
     // Taramanın güncellediği ilerleme durum nesnesi.
     public class ScanProgress
     {

@@ -140,13 +140,13 @@ namespace SolleTec.Engine
                             var currentFile = ilerleme.AktifDosya ?? string.Empty;
                             var elapsed = TimeSpan.FromMilliseconds(ilerleme.GecenMs);
 
-                            // The phase stays EnumeratingFiles until the service reports at least
+                            // The phase stays Enumerating until the service reports at least
                             // one enumerated file.
                             progress?.Report(new ScanProgress
                             {
                                 Phase = filesEnumerated > 0
-                                    ? ScanPhase.ScanningFiles
-                                    : ScanPhase.EnumeratingFiles,
+                                    ? ScanPhase.Scanning
+                                    : ScanPhase.Enumerating,
                                 FilesEnumerated = ClampToInt(filesEnumerated),
                                 FilesScanned = ClampToInt(filesScanned),
                                 ThreatsFound = ClampToInt(threatsFound),
@@ -319,8 +319,8 @@ namespace SolleTec.Engine
                     progress?.Report(new ScanProgress
                     {
                         Phase = counters.FilesEnumerated > 0
-                            ? ScanPhase.ScanningFiles
-                            : ScanPhase.EnumeratingFiles,
+                            ? ScanPhase.Scanning
+                            : ScanPhase.Enumerating,
                         FilesEnumerated = ClampToInt(counters.FilesEnumerated),
                         FilesScanned = ClampToInt(counters.FilesScanned),
                         ThreatsFound = ClampToInt(counters.ThreatsFound),

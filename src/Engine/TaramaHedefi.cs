@@ -13,6 +13,22 @@ namespace SolleTec.Engine
         public KaliciKayit? Kayit { get; set; }
     }
 
+    /// The quick-scan stage that found the target.
+    public enum TaramaAsamasi
+    {
+        CalisanSurec,
+        Kalicilik,
+        RiskliKonum,
+        Bellek
+    }
+
+    /// The kind of persistence entry.
+    public enum KaliciTur
+    {
+        RunDegeri,
+        Gorev
+    }
+
     /// Kalıcılık kaydı — kayıt defteri değeri ya da zamanlanmış görev.
     public sealed class KaliciKayit
     {

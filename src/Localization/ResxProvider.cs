@@ -58,6 +58,11 @@ namespace SolleTec.Localization
 
     public static class Localizer
     {
+        public static string NotificationDropdownHeader => Get("NotificationDropdownHeader");
+        public static string NotificationDropdownEmpty => Get("NotificationDropdownEmpty");
+        public static string NotificationMarkAllReadAction => Get("NotificationMarkAllReadAction");
+        public static string NotificationClearAllAction => Get("NotificationClearAllAction");
+
         public static string Get(string key)
         {
             return Languages.Lang.ResourceManager.GetString(key, CultureInfo.CurrentUICulture) ?? $"[{key}]";

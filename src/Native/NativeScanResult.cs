@@ -2,6 +2,23 @@ using Newtonsoft.Json;
 
 namespace SolleTec.Native
 {
+    // The int that every export of the native library returns, numbered in this order from Success = 0.
+    internal enum PeldanoErrorCode
+    {
+        Success,
+        InvalidArgument,
+        NotInitialized,
+        IoError,
+        ConfigError,
+        InternalError,
+        Timeout,
+        YaraUnavailable,
+        BufferTooSmall,
+        NotFound,
+        AccessDenied,
+        AlreadyInitialized
+    }
+
     // Tek bir dosya taramasının sonucu.
     internal sealed class NativeScanResult
     {

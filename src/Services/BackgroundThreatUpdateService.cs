@@ -104,7 +104,7 @@ namespace SolleTec.Services
                 {
                     // Definitions are requested only when the server cannot report application
                     // updates through SunucuGuncellemeBildirimi.
-                    UpdateInfo info = await updates.CheckForUpdatesAsync(includeDefinitions: !SunucuGuncellemeBildirimi.SunucuDestekliyor);
+                    UpdateInfo info = await updates.CheckForUpdatesAsync(sunucuyaSor: !SunucuGuncellemeBildirimi.SunucuDestekliyor);
                     if (info == null)
                     {
                         LoggingService.LogInfo("Threat database update skipped; no configured source", "BackgroundThreatUpdateService");

@@ -37,6 +37,34 @@ namespace SolleTec.Services
         public int TotalBlocked { get; set; }
     }
 
+    public class PhishingDatabase
+    {
+        public List<string> KnownPhishingDomains { get; set; } = new List<string>();
+        public List<string> SuspiciousPatterns { get; set; } = new List<string>();
+        public List<string> SuspiciousKeywords { get; set; } = new List<string>();
+        public DateTime LastUpdated { get; set; }
+        public string Version { get; set; }
+    }
+
+    public class PhishingStatistics
+    {
+        public int TotalBlockedSites { get; set; }
+        public int BlockedToday { get; set; }
+        public int BlockedThisWeek { get; set; }
+        public int BlockedThisMonth { get; set; }
+        public int KnownPhishingDomains { get; set; }
+        public DateTime LastDatabaseUpdate { get; set; }
+        public string DatabaseVersion { get; set; }
+    }
+
+    public class UsomEntry
+    {
+        public string Domain { get; set; }
+        public string Url { get; set; }
+        public string Category { get; set; }
+        public string Source { get; set; }
+    }
+
     public class UsomCache
     {
         public List<UsomEntry> Entries { get; set; } = new List<UsomEntry>();

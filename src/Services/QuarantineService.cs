@@ -682,7 +682,7 @@ namespace SolleTec.Services
             {
                 // The restore event uses a fixed source label, because native restores know only
                 // the id and not the stored path.
-                var evt = SecurityEventFactory.FromRestore(kaynak, hedef, alindi: true);
+                var evt = SecurityEventFactory.FromRestore(kaynak, hedef, 1, 0);
                 OlayToplayici.Ornek.GuvenlikOlayiEkle(evt);
             }
             catch (Exception ex)

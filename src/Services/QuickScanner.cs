@@ -66,8 +66,7 @@ namespace SolleTec.Services
             NotificationService.Instance.AddNotification(
                 Localizer.Get("ScanAllFilesNotificationTitle"),
                 Localizer.Get("ScanAllFilesNotificationMessage"),
-                Models.NotificationType.Info,
-                canBeDisabled: true);
+                Models.NotificationType.Info);
 
             // The native options are built with both flags on, so settings decide the size limit;
             // here only MaxFileSizeMb is read, for the per-file size check.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using SolleTec.Base;
-using SolleTec.Scanner;
 
 namespace SolleTec.Services
 {

@@ -620,6 +620,16 @@ namespace SolleTec.Services
         }
     }
 
+    /// <summary>The five SGB lists, one file each (see FileName).</summary>
+    public enum SgbFeedType
+    {
+        Domain,
+        Url,
+        Ip,
+        Ip6,
+        Ip6Net
+    }
+
     public sealed class SgbFeedStats
     {
         public int DomainCount { get; set; }

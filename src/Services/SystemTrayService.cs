@@ -1174,10 +1174,10 @@ namespace SolleTec.Services
 
                             // When the stop fails, no restart is tried, and a failed flag write
                             // also skips the restart. In both cases the service is left as it is.
-                            var durdu = KorumaServisiIstemci.ServisiDurdur(timeoutSeconds: 45);
+                            var durdu = KorumaServisiIstemci.ServisiDurdur(beklemeSn: 45);
                             if (durdu && moduYazildi)
                             {
-                                var baslatildi = KorumaServisiIstemci.ServisiBaslat(timeoutSeconds: 30);
+                                var baslatildi = KorumaServisiIstemci.ServisiBaslat(beklemeSn: 30);
                                 LoggingService.LogInfo(
                                     baslatildi
                                         ? "Tray exit: servis nobet modunda calisiyor"

@@ -134,7 +134,6 @@ namespace SolleTec.Views
                     title: Localizer.Get("UsbNotificationTimeoutBlockedTitle"),
                     message: Localizer.Format("UsbNotificationTimeoutBlockedMessageFormat", System.IO.Path.GetFileName(usbPath)),
                     type: NotificationType.SystemAlert,
-                    isDismissable: true,
                     priority: NotificationPriority.Normal
                 );
                 Close();
@@ -173,7 +172,6 @@ namespace SolleTec.Views
                 title: Localizer.Get("UsbNotificationAllowedTitle"),
                 message: Localizer.Format("UsbNotificationAllowedMessageFormat", System.IO.Path.GetFileName(usbPath)),
                 type: NotificationType.Info,
-                isDismissable: true,
                 priority: NotificationPriority.Low
             );
 
@@ -221,7 +219,7 @@ namespace SolleTec.Views
                 }
 
                 // Use StreamingFolderScanner for proper Enumerating → Scanning phases
-                var scanner = new SolleTec.Engine.StreamingFolderScanner(maxDepth: 200);
+                var scanner = new SolleTec.Engine.StreamingFolderScanner();
 
                 var progress = new Progress<SolleTec.Engine.ScanProgress>(report =>
                 {
