@@ -251,6 +251,14 @@ namespace SolleTec.Services
 
                     LoggingService.LogInfo($"Removed tracker from database: {domain}", "TrackerBlocking");
                 }
+
+                // An excluded tracker also leaves the blocked list, which is what the window shows.
+                var blockedTrackers = LoadBlockedTrackers();
+                if (blockedTrackers.Trackers.RemoveAll(t =>
+                    t.Domain != null && t.Domain.Equals(domain, StringComparison.OrdinalIgnoreCase)) > 0)
+                {
+                    SaveBlockedTrackers(blockedTrackers);
+                }
             }
         }
 

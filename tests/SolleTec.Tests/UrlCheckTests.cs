@@ -1,0 +1,83 @@
+using SolleTec.Base;
+using SolleTec.Services;
+using System;
+using System.IO;
+using Xunit;
+
+namespace SolleTec.Tests
+{
+    /// <summary>
+    /// URL checks against the local lists only: the CTI switch is off, so nothing asks the
+    /// protection service, and the synchronous check never goes to the network.
+    /// </summary>
+    [Collection("settings")]
+    public class UrlCheckTests : IDisposable
+    {
+        private readonly TestEnvironment _settings = new TestEnvironment();
+        private readonly DataFolder _data = new DataFolder();
+
+        private static PhishingProtectionService Service => PhishingProtectionService.Instance;
+
+        public UrlCheckTests()
+        {
+            SettingsManager.Update(s => s.CtiThreatIntelEnabled = false);
+        }
+
+        public void Dispose()
+        {
+            _data.Dispose();
+            _settings.Dispose();
+        }
+
+        private static void SgbList(string file, string line)
+        {
+            string sgb = Path.Combine(DataFolder.Root, "SGB");
+            Directory.CreateDirectory(sgb);
+            File.WriteAllText(Path.Combine(sgb, file), line + "\n");
+        }
+
+        [Fact]
+        public void DomainOnTheSgbListIsReportedAndAnUnlistedOneIsNot()
+        {
+            SgbList("domain-list.txt", "bad-site.example");
+
+            var listed = Service.CheckUrl("https://login.bad-site.example/account");
+            Assert.False(listed.IsSafe);
+            Assert.Equal("SGB", listed.Source);
+            Assert.True(Service.CheckUrl("https://plain-site.example/").IsSafe);
+        }
+
+        [Fact]
+        public void UrlListEntryMatchesWhateverTheSchemeCaseOrTrailingSlash()
+        {
+            SgbList("url-list.txt", "evil.example/payload");
+
+            var result = Service.CheckUrl("HTTPS://Evil.example/payload/");
+            Assert.False(result.IsSafe);
+            Assert.Equal("Url", result.Category);
+        }
+
+        [Fact]
+        public void UserAllowListWinsOverTheSgbList()
+        {
+            SgbList("domain-list.txt", "bad-site.example");
+
+            Assert.True(Service.AllowUrl("https://bad-site.example/", "test"));
+            Assert.True(Service.CheckUrl("https://bad-site.example/login").IsSafe);
+        }
+
+        [Fact]
+        public void BlockedSiteIsListedBlocksItsDomainAndCanBeRemoved()
+        {
+            Assert.True(Service.BlockUrl("https://shop.blocked.example/cart", "test"));
+
+            var site = Assert.Single(Service.LoadBlockedSites().Sites);
+            Assert.Equal("blocked.example", site.Domain);
+            Assert.False(Service.CheckUrl("http://blocked.example/other").IsSafe);
+
+            Assert.True(Service.RemoveBlockedSite(site));
+            Assert.Empty(Service.LoadBlockedSites().Sites);
+            Assert.True(Service.CheckUrl("http://blocked.example/other").IsSafe);
+        }
+    }
+}
