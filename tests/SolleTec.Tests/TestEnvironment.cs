@@ -2,6 +2,9 @@ using SolleTec.Services;
 using System;
 using System.IO;
 
+// The tests share the settings file and the program data folder, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SolleTec.Tests
 {
     /// <summary>
