@@ -263,7 +263,7 @@ namespace SolleTec.EdrEdx.Altyapi
                     _sonOlay[dedup] = DateTime.UtcNow;
                 }
 
-                GuvenlikOlayi olay = SecurityEventFactory.FromAnomaly(kural, eslesme, kayit);
+                OlayKaydi olay = SecurityEventFactory.FromAnomaly(kural, eslesme, kayit);
                 if (olay != null)
                 {
                     OlayToplayici.Ornek.GuvenlikOlayiEkle(olay);

@@ -85,6 +85,17 @@ namespace SolleTec.EdrEdx.Altyapi
                 }
             }
 
+            if (!string.Equals(_depoKlasoru, istenen, StringComparison.OrdinalIgnoreCase))
+            {
+                // Another folder: the records cached from the old file must not answer for it.
+                lock (_onbellekKilidi)
+                {
+                    _onbellek = null;
+                    _onbellekKonum = 0;
+                    _onbellekBoyutu = -1;
+                }
+            }
+
             _depoKlasoru = istenen;
             _depoDosyasi = System.IO.Path.Combine(_depoKlasoru, DosyaAdi);
         }

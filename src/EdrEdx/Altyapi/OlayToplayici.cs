@@ -567,7 +567,7 @@ namespace SolleTec.EdrEdx.Altyapi
             {
                 // Asks for at most 200 events starting at the cursor in Unix seconds. Whether
                 // events equal to the cursor come back again depends on the service.
-                IpcNetworkEventResponse res = await RansomIpcIstemci
+                IpcNetworkEventsResponse res = await RansomIpcIstemci
                     .NetworkEventsAsync(_agOlayiSonTs, 200, CancellationToken.None)
                     .ConfigureAwait(false);
                 List<IpcNetworkEvent> olaylar = res?.Olaylar;

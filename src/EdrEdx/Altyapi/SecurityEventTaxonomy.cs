@@ -268,7 +268,7 @@ namespace SolleTec.EdrEdx.Altyapi
             { SecurityEventStatus.Ignored, "SecurityEvent_Action_Ignored" },
         };
 
-        public static string ResolveTaxonomy(SolleTec.OlayKaydi kayit)
+        public static string ResolveTaxonomy(OlayKaydi kayit)
         {
             if (kayit == null)
                 return SecurityEventTaxonomy.SecurityAlert;
@@ -289,7 +289,7 @@ namespace SolleTec.EdrEdx.Altyapi
             return SecurityEventTaxonomy.FromOlayTuru(kayit.OlayTuru);
         }
 
-        public static string Title(SolleTec.OlayKaydi kayit)
+        public static string Title(OlayKaydi kayit)
         {
             var taxonomy = ResolveTaxonomy(kayit);
             // The record's own TitleKey is tried before the taxonomy table; ResolveTaxonomy runs
@@ -315,7 +315,7 @@ namespace SolleTec.EdrEdx.Altyapi
             return taxonomy;
         }
 
-        public static string Description(SolleTec.OlayKaydi kayit)
+        public static string Description(OlayKaydi kayit)
         {
             var taxonomy = ResolveTaxonomy(kayit);
             // Only a subset of taxonomies has a description; all others return an empty string,
@@ -330,7 +330,7 @@ namespace SolleTec.EdrEdx.Altyapi
             return string.Empty;
         }
 
-        public static string StatusLabel(SolleTec.OlayKaydi kayit)
+        public static string StatusLabel(OlayKaydi kayit)
         {
             var status = SecurityEventStatus.Normalize(kayit?.Status);
             if (ActionKeys.TryGetValue(status, out var key))
@@ -344,7 +344,7 @@ namespace SolleTec.EdrEdx.Altyapi
             return status;
         }
 
-        public static string RiskLabel(SolleTec.OlayKaydi kayit)
+        public static string RiskLabel(OlayKaydi kayit)
         {
             // A non-blank Risk takes precedence over the legacy Onem severity; both paths default
             // to medium for unknown or empty input.
@@ -370,7 +370,7 @@ namespace SolleTec.EdrEdx.Altyapi
         /// Blocked, quarantined, isolated and resolved count as safe; detected, ignored and
         /// anything unrecognized (normalized to detected) do not.
         /// </summary>
-        public static bool IsSafeOutcome(SolleTec.OlayKaydi kayit)
+        public static bool IsSafeOutcome(OlayKaydi kayit)
         {
             var status = SecurityEventStatus.Normalize(kayit?.Status);
             return status == SecurityEventStatus.Blocked

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Threading;
-using SolleTec.Guvenlik;
 using SolleTec.Localization;
 using SolleTec.Services;
 

@@ -1,0 +1,257 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using SolleTec.Base;
+using SolleTec.EdrEdx.Altyapi;
+using SolleTec.PeldanoKatman.Cekirdek;
+using SolleTec.Services;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace SolleTec.Tests
+{
+    /// <summary>
+    /// The EDR layer through its singletons: the event store sits in a temporary folder named by
+    /// EdrEdxOlayDeposuYolu; files the code keeps under the program's data folder are set aside
+    /// and put back.
+    /// </summary>
+    [Collection("settings")]
+    public class EdrTests : IDisposable
+    {
+        private readonly TestEnvironment _ortam = new TestEnvironment();
+        private readonly string _klasor = Path.Combine(Path.GetTempPath(), "solletec-edr-" + Guid.NewGuid().ToString("N"));
+        private static readonly Random Rastgele = new Random();
+
+        public EdrTests()
+        {
+            Ayarla(s => { });
+        }
+
+        public void Dispose()
+        {
+            _ortam.Dispose();
+            if (Directory.Exists(_klasor)) Directory.Delete(_klasor, true);
+        }
+
+        [Fact]
+        public void CollectedEventsAreFilteredAndSummed()
+        {
+            string iz = Guid.NewGuid().ToString("N");
+            var dosya = Ekle(new OlayKaydi { OlayTuru = "DosyaOlustu", Onem = "Dusuk", IliskiKimligi = "vaka-" + iz, Dosya = new DosyaBilgisi { Yol = "/tmp/rapor-" + iz + ".docx" } });
+            var ag = Ekle(new OlayKaydi { OlayTuru = "AgBaglantisi", Onem = "Yuksek", Status = "blocked", IliskiKimligi = "vaka-" + iz });
+            Ekle(new OlayKaydi { OlayTuru = "SurecBasladi", Onem = "Orta", Surec = new SurecBilgisi { Pid = 42, Ad = "notepad.exe" } });
+
+            Assert.Equal(new[] { dosya.OlayKimligi }, Getir(new OlayFiltre { OlayTuru = "DosyaOlustu" }));
+            Assert.Equal(new[] { ag.OlayKimligi }, Getir(new OlayFiltre { Onem = "Yuksek" }));
+            Assert.Equal(new[] { dosya.OlayKimligi }, Getir(new OlayFiltre { AramaMetni = "rapor-" + iz }));
+            Assert.Equal(2, OlayDeposu.Ornek.IliskiyeGoreGetir("vaka-" + iz).Count);
+            var ozet = OlayDeposu.Ornek.BugunkuOzet();
+            Assert.Equal(new[] { 3, 1, 1, 0 }, new[] { ozet.BugunToplam, ozet.BugunEngellenen, ozet.BugunKritik, ozet.AktifTehdit });
+        }
+
+        [Fact]
+        public void ProcessTreeWithSuspiciousChildBecomesOneAttackChain()
+        {
+            int p = Rastgele.Next(100000, 900000) * 2;
+            KorelasyonMotoru.Ornek.Baslat();
+            try
+            {
+                var word = Ekle(Surec(p, "WINWORD.EXE", null, null));
+                var ps = Ekle(Surec(p + 1, "powershell.exe", p, "powershell.exe -enc SQBFAFgA"));
+                Ekle(new OlayKaydi { OlayTuru = "DosyaOlustu", Surec = new SurecBilgisi { Pid = p + 1 }, Dosya = new DosyaBilgisi { Yol = "/tmp/a.js" } });
+                Ekle(new OlayKaydi { Taxonomy = "network.connection", Surec = new SurecBilgisi { Pid = p + 1 } });
+                // A tree without a high-risk stage stays a plain set of records.
+                Ekle(Surec(p + 10, "explorer.exe", null, null));
+                Ekle(Surec(p + 11, "notepad.exe", p + 10, null));
+                Ekle(new OlayKaydi { OlayTuru = "DosyaOlustu", Surec = new SurecBilgisi { Pid = p + 11 }, Dosya = new DosyaBilgisi { Yol = "/tmp/b.txt" } });
+                Ekle(new OlayKaydi { Taxonomy = "network.connection", Surec = new SurecBilgisi { Pid = p + 11 } });
+
+                Assert.Equal(word.IliskiKimligi, ps.IliskiKimligi);
+                var zincirler = OlayDeposu.Ornek.OlaylariGetir(new OlayFiltre { Taxonomy = "attack.chain" }).Kayitlar;
+                var zincir = Assert.Single(zincirler);
+                Assert.Equal("winword.exe", zincir.EkAlanlar["root_process"]);
+                Assert.Equal("3", zincir.EkAlanlar["chain_stage_count"]);
+            }
+            finally
+            {
+                KorelasyonMotoru.Ornek.Durdur();
+            }
+        }
+
+        [Fact]
+        public void LearningRuleTurnsActiveAfterEnoughSightingsAndThenRaisesAnEvent()
+        {
+            Ayarla(s => s.AnomaliKurallariOgrenmeModu = false);
+            string durumDosyasi = Path.Combine(AppPaths.DataDirectory, "anomali_kurallar.json");
+            using (new KenaraKoy(durumDosyasi))
+            {
+                AnomaliKuralMotoru.Ornek.Baslat();
+                try
+                {
+                    int pid = Rastgele.Next(100000, 900000);
+                    Func<OlayKaydi> certutil = () => Surec(pid, "certutil.exe", null, "certutil -urlcache -f http://example.invalid/x.exe");
+                    for (int i = 0; i < 199; i++) OlayToplayici.Ornek.GuvenlikOlayiEkle(certutil());
+                    Ekle(new OlayKaydi { OlayTuru = "DosyaOlustu" });
+                    Assert.Equal(AnomaliKuralDurumu.Ogreniyor, AnomaliKuralMotoru.Ornek.DurumGetir("AAC-05"));
+                    Assert.Empty(Getir(new OlayFiltre { Taxonomy = "anomaly.detected" }));
+
+                    OlayToplayici.Ornek.GuvenlikOlayiEkle(certutil());
+                    Bekle(() => Getir(new OlayFiltre { Taxonomy = "anomaly.detected" }).Count > 0);
+                    Assert.Equal(AnomaliKuralDurumu.Aktif, AnomaliKuralMotoru.Ornek.DurumGetir("AAC-05"));
+                    var olay = OlayDeposu.Ornek.OlaylariGetir(new OlayFiltre { Taxonomy = "anomaly.detected" }).Kayitlar.Single();
+                    Assert.Equal("AAC-05", olay.EkAlanlar["KuralId"]);
+                }
+                finally
+                {
+                    AnomaliKuralMotoru.Ornek.Durdur();
+                }
+            }
+        }
+
+        [Fact]
+        public void FileBurstPastTheSettingRaisesTheVerdict()
+        {
+            var motor = new DavranisSkorMotoru();
+            motor.AyarlariUygula(new UserSettings { PeldanoKatmanEsiklerDakikadaMaksDosya = 10 });
+            DavranisSkorSonucu sonuc = null;
+            for (int i = 0; i < 9; i++) sonuc = motor.Degerlendir(Dosya("DosyaOlustu", i));
+            Assert.Equal(36, sonuc.RiskPuani);
+            Assert.False(sonuc.EsikAsildiMi);
+
+            sonuc = motor.Degerlendir(Dosya("DosyaOlustu", 9));
+            Assert.Equal(70, sonuc.RiskPuani);
+            Assert.True(sonuc.EsikAsildiMi);
+            Assert.Equal("Yuksek", sonuc.Onem);
+        }
+
+        [Fact]
+        public void WatchedFileIsBackedUpAndRestored()
+        {
+            string izlenen = Directory.CreateDirectory(Path.Combine(_klasor, "izlenen")).FullName;
+            string yol = Path.Combine(izlenen, "belge.txt");
+            File.WriteAllText(yol, "ilk");
+            using (new KenaraKoy(AppPaths.GetDataDirectoryPath("PeldanoKatmanOnbellek")))
+            {
+                PeldanoKatmanYonetici.Ornek.AyarlariUygula(Ayarla(s => { s.PeldanoKatmanEtkin = true; s.PeldanoKatmanIzlenenYollar = new[] { izlenen }; }));
+                try
+                {
+                    Ekle(new OlayKaydi { OlayTuru = "DosyaOlustu", Dosya = new DosyaBilgisi { Yol = yol } });
+                    // The store takes the next record only after the backup of this one has run.
+                    Ekle(new OlayKaydi { OlayTuru = "SurecBitti" });
+                    File.WriteAllText(yol, "sifreli");
+
+                    Assert.Equal(1, PeldanoKatmanYonetici.Ornek.GeriYukleToplu(new[] { yol }, "vaka", out var hatalar));
+                    Assert.Empty(hatalar);
+                    Assert.Equal("ilk", File.ReadAllText(yol));
+                }
+                finally
+                {
+                    PeldanoKatmanYonetici.Ornek.AyarlariUygula(new UserSettings());
+                }
+            }
+        }
+
+        [Fact]
+        public void UploadBodyCarriesTheNormalisedExtensionFields()
+        {
+            var kayit = new OlayKaydi { OlayKimligi = "e1", Taxonomy = "network.connection", Surec = new SurecBilgisi { Pid = 7, Ad = "curl.exe" } };
+            kayit.EkAlanlar["UzakAdres"] = "10.0.0.9:443";
+            kayit.EkAlanlar["KomutSatiri"] = new string('a', 5000);
+
+            var olay = JObject.Parse(SecurityEventUploadService.GovdeOlustur(new[] { kayit }, "parmak"))["events"][0];
+            Assert.Equal("e1", (string)olay["event_id"]);
+            Assert.Equal("10.0.0.9", (string)olay["extras"]["remote_ip"]);
+            Assert.Equal("7", (string)olay["extras"]["pid"]);
+            Assert.Equal(2048, ((string)olay["extras"]["command_line"]).Length);
+        }
+
+        [Fact]
+        public void NothingGoesOutWhileTelemetryIsOff()
+        {
+            Ayarla(s => s.SiemTelemetriKapali = true);
+            var yukleyici = SecurityEventUploadService.Instance;
+            yukleyici.Baslat();
+            try
+            {
+                Ekle(new OlayKaydi { OlayTuru = "SurecBitti" });
+                Ekle(new OlayKaydi { OlayTuru = "SurecBitti" });
+                Assert.True(yukleyici.BekleyenSayisi > 0);
+
+                // The round drops what was collected instead of keeping it for later.
+                yukleyici.TurAsync().Wait();
+                Assert.Equal(0, yukleyici.BekleyenSayisi);
+            }
+            finally
+            {
+                yukleyici.Durdur();
+            }
+        }
+
+        private UserSettings Ayarla(Action<UserSettings> degisiklik)
+        {
+            var s = new UserSettings { EdrEdxOlayDeposuYolu = _klasor };
+            degisiklik(s);
+            SettingsManager.Save(s);
+            OlayDeposu.Ornek.AyarlariUygula(s);
+            return s;
+        }
+
+        private static OlayKaydi Surec(int pid, string ad, int? ebeveyn, string komut)
+        {
+            var k = new OlayKaydi { OlayTuru = "SurecBasladi", Surec = new SurecBilgisi { Pid = pid, Ad = ad, EbeveynPid = ebeveyn } };
+            if (komut != null) k.EkAlanlar["KomutSatiri"] = komut;
+            return k;
+        }
+
+        private static OlayKaydi Dosya(string tur, int i)
+        {
+            return new OlayKaydi { OlayTuru = tur, Zaman = DateTime.UtcNow, Dosya = new DosyaBilgisi { Yol = "/tmp/f" + i } };
+        }
+
+        /// <summary>Queues the record through the collector and waits until the store holds it.</summary>
+        internal static OlayKaydi Ekle(OlayKaydi kayit)
+        {
+            string iz = Guid.NewGuid().ToString("N");
+            kayit.EkAlanlar["iz"] = iz;
+            OlayToplayici.Ornek.GuvenlikOlayiEkle(kayit);
+            Bekle(() => Getir(new OlayFiltre { AramaMetni = iz }).Count == 1);
+            return kayit;
+        }
+
+        private static List<string> Getir(OlayFiltre filtre)
+        {
+            return OlayDeposu.Ornek.OlaylariGetir(filtre).Kayitlar.Select(k => k.OlayKimligi).ToList();
+        }
+
+        internal static void Bekle(Func<bool> kosul)
+        {
+            for (int i = 0; i < 200 && !kosul(); i++) Thread.Sleep(50);
+            Assert.True(kosul());
+        }
+
+        /// <summary>Moves a file or folder the code keeps outside the temp folder aside, and back after.</summary>
+        private sealed class KenaraKoy : IDisposable
+        {
+            private readonly string _yol;
+            private readonly string _yedek;
+
+            public KenaraKoy(string yol)
+            {
+                _yol = yol;
+                _yedek = yol + ".test-" + Guid.NewGuid().ToString("N");
+                if (File.Exists(yol)) File.Move(yol, _yedek);
+                else if (Directory.Exists(yol)) Directory.Move(yol, _yedek);
+            }
+
+            public void Dispose()
+            {
+                if (File.Exists(_yol)) File.Delete(_yol);
+                if (Directory.Exists(_yol)) Directory.Delete(_yol, true);
+                if (File.Exists(_yedek)) File.Move(_yedek, _yol);
+                else if (Directory.Exists(_yedek)) Directory.Move(_yedek, _yol);
+            }
+        }
+    }
+}
