@@ -6,34 +6,14 @@ using System.Threading;
 using SolleTec.Base;
 using SolleTec.EdrEdx.Altyapi;
 using SolleTec.PeldanoKatman.Cekirdek;
-using SolleTec.Services;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace SolleTec.Tests
 {
-    /// <summary>
-    /// The EDR layer through its singletons: the event store sits in a temporary folder named by
-    /// EdrEdxOlayDeposuYolu; files the code keeps under the program's data folder are set aside
-    /// and put back.
-    /// </summary>
     [Collection("settings")]
-    public class EdrTests : IDisposable
+    public class EdrTests : EdrOrtami
     {
-        private readonly TestEnvironment _ortam = new TestEnvironment();
-        private readonly string _klasor = Path.Combine(Path.GetTempPath(), "solletec-edr-" + Guid.NewGuid().ToString("N"));
         private static readonly Random Rastgele = new Random();
-
-        public EdrTests()
-        {
-            Ayarla(s => { });
-        }
-
-        public void Dispose()
-        {
-            _ortam.Dispose();
-            if (Directory.Exists(_klasor)) Directory.Delete(_klasor, true);
-        }
 
         [Fact]
         public void CollectedEventsAreFilteredAndSummed()
@@ -152,44 +132,30 @@ namespace SolleTec.Tests
                 }
             }
         }
+    }
 
-        [Fact]
-        public void UploadBodyCarriesTheNormalisedExtensionFields()
+    /// <summary>
+    /// The EDR layer through its singletons: the settings file is set aside (TestEnvironment) and
+    /// the event store sits in a temporary folder named by EdrEdxOlayDeposuYolu; files the code
+    /// keeps under the program's data folder are set aside and put back (KenaraKoy).
+    /// </summary>
+    public abstract class EdrOrtami : IDisposable
+    {
+        private readonly TestEnvironment _ortam = new TestEnvironment();
+        protected readonly string _klasor = Path.Combine(Path.GetTempPath(), "solletec-edr-" + Guid.NewGuid().ToString("N"));
+
+        protected EdrOrtami()
         {
-            var kayit = new OlayKaydi { OlayKimligi = "e1", Taxonomy = "network.connection", Surec = new SurecBilgisi { Pid = 7, Ad = "curl.exe" } };
-            kayit.EkAlanlar["UzakAdres"] = "10.0.0.9:443";
-            kayit.EkAlanlar["KomutSatiri"] = new string('a', 5000);
-
-            var olay = JObject.Parse(SecurityEventUploadService.GovdeOlustur(new[] { kayit }, "parmak"))["events"][0];
-            Assert.Equal("e1", (string)olay["event_id"]);
-            Assert.Equal("10.0.0.9", (string)olay["extras"]["remote_ip"]);
-            Assert.Equal("7", (string)olay["extras"]["pid"]);
-            Assert.Equal(2048, ((string)olay["extras"]["command_line"]).Length);
+            Ayarla(s => { });
         }
 
-        [Fact]
-        public void NothingGoesOutWhileTelemetryIsOff()
+        public void Dispose()
         {
-            Ayarla(s => s.SiemTelemetriKapali = true);
-            var yukleyici = SecurityEventUploadService.Instance;
-            yukleyici.Baslat();
-            try
-            {
-                Ekle(new OlayKaydi { OlayTuru = "SurecBitti" });
-                Ekle(new OlayKaydi { OlayTuru = "SurecBitti" });
-                Assert.True(yukleyici.BekleyenSayisi > 0);
-
-                // The round drops what was collected instead of keeping it for later.
-                yukleyici.TurAsync().Wait();
-                Assert.Equal(0, yukleyici.BekleyenSayisi);
-            }
-            finally
-            {
-                yukleyici.Durdur();
-            }
+            _ortam.Dispose();
+            if (Directory.Exists(_klasor)) Directory.Delete(_klasor, true);
         }
 
-        private UserSettings Ayarla(Action<UserSettings> degisiklik)
+        protected UserSettings Ayarla(Action<UserSettings> degisiklik)
         {
             var s = new UserSettings { EdrEdxOlayDeposuYolu = _klasor };
             degisiklik(s);
@@ -198,20 +164,20 @@ namespace SolleTec.Tests
             return s;
         }
 
-        private static OlayKaydi Surec(int pid, string ad, int? ebeveyn, string komut)
+        protected static OlayKaydi Surec(int pid, string ad, int? ebeveyn, string komut)
         {
             var k = new OlayKaydi { OlayTuru = "SurecBasladi", Surec = new SurecBilgisi { Pid = pid, Ad = ad, EbeveynPid = ebeveyn } };
             if (komut != null) k.EkAlanlar["KomutSatiri"] = komut;
             return k;
         }
 
-        private static OlayKaydi Dosya(string tur, int i)
+        protected static OlayKaydi Dosya(string tur, int i)
         {
             return new OlayKaydi { OlayTuru = tur, Zaman = DateTime.UtcNow, Dosya = new DosyaBilgisi { Yol = "/tmp/f" + i } };
         }
 
         /// <summary>Queues the record through the collector and waits until the store holds it.</summary>
-        internal static OlayKaydi Ekle(OlayKaydi kayit)
+        protected static OlayKaydi Ekle(OlayKaydi kayit)
         {
             string iz = Guid.NewGuid().ToString("N");
             kayit.EkAlanlar["iz"] = iz;
@@ -220,26 +186,31 @@ namespace SolleTec.Tests
             return kayit;
         }
 
-        private static List<string> Getir(OlayFiltre filtre)
+        protected static List<string> Getir(OlayFiltre filtre)
         {
             return OlayDeposu.Ornek.OlaylariGetir(filtre).Kayitlar.Select(k => k.OlayKimligi).ToList();
         }
 
-        internal static void Bekle(Func<bool> kosul)
+        protected static void Bekle(Func<bool> kosul)
         {
             for (int i = 0; i < 200 && !kosul(); i++) Thread.Sleep(50);
             Assert.True(kosul());
         }
 
-        /// <summary>Moves a file or folder the code keeps outside the temp folder aside, and back after.</summary>
-        private sealed class KenaraKoy : IDisposable
+        /// <summary>
+        /// Moves a file or folder the code keeps outside the temp folder aside, and back after; a
+        /// data folder the test made is removed again when it is left empty.
+        /// </summary>
+        protected sealed class KenaraKoy : IDisposable
         {
             private readonly string _yol;
             private readonly string _yedek;
+            private readonly bool _ustVardi;
 
             public KenaraKoy(string yol)
             {
                 _yol = yol;
+                _ustVardi = Directory.Exists(Path.GetDirectoryName(yol));
                 _yedek = yol + ".test-" + Guid.NewGuid().ToString("N");
                 if (File.Exists(yol)) File.Move(yol, _yedek);
                 else if (Directory.Exists(yol)) Directory.Move(yol, _yedek);
@@ -251,6 +222,8 @@ namespace SolleTec.Tests
                 if (Directory.Exists(_yol)) Directory.Delete(_yol, true);
                 if (File.Exists(_yedek)) File.Move(_yedek, _yol);
                 else if (Directory.Exists(_yedek)) Directory.Move(_yedek, _yol);
+                string ust = Path.GetDirectoryName(_yol);
+                if (!_ustVardi && Directory.Exists(ust) && !Directory.EnumerateFileSystemEntries(ust).Any()) Directory.Delete(ust);
             }
         }
     }
