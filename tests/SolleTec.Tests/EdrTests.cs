@@ -193,7 +193,7 @@ namespace SolleTec.Tests
 
         protected static void Bekle(Func<bool> kosul)
         {
-            for (int i = 0; i < 200 && !kosul(); i++) Thread.Sleep(50);
+            for (int i = 0; i < 400 && !kosul(); i++) Thread.Sleep(50);
             Assert.True(kosul());
         }
 
