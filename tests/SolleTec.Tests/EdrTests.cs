@@ -64,29 +64,25 @@ namespace SolleTec.Tests
         public void LearningRuleTurnsActiveAfterEnoughSightingsAndThenRaisesAnEvent()
         {
             Ayarla(s => s.AnomaliKurallariOgrenmeModu = false);
-            string durumDosyasi = Path.Combine(AppPaths.DataDirectory, "anomali_kurallar.json");
-            using (new KenaraKoy(durumDosyasi))
+            AnomaliKuralMotoru.Ornek.Baslat();
+            try
             {
-                AnomaliKuralMotoru.Ornek.Baslat();
-                try
-                {
-                    int pid = Rastgele.Next(100000, 900000);
-                    Func<OlayKaydi> certutil = () => Surec(pid, "certutil.exe", null, "certutil -urlcache -f http://example.invalid/x.exe");
-                    for (int i = 0; i < 199; i++) OlayToplayici.Ornek.GuvenlikOlayiEkle(certutil());
-                    Ekle(new OlayKaydi { OlayTuru = "DosyaOlustu" });
-                    Assert.Equal(AnomaliKuralDurumu.Ogreniyor, AnomaliKuralMotoru.Ornek.DurumGetir("AAC-05"));
-                    Assert.Empty(Getir(new OlayFiltre { Taxonomy = "anomaly.detected" }));
+                int pid = Rastgele.Next(100000, 900000);
+                Func<OlayKaydi> certutil = () => Surec(pid, "certutil.exe", null, "certutil -urlcache -f http://example.invalid/x.exe");
+                for (int i = 0; i < 199; i++) OlayToplayici.Ornek.GuvenlikOlayiEkle(certutil());
+                Ekle(new OlayKaydi { OlayTuru = "DosyaOlustu" });
+                Assert.Equal(AnomaliKuralDurumu.Ogreniyor, AnomaliKuralMotoru.Ornek.DurumGetir("AAC-05"));
+                Assert.Empty(Getir(new OlayFiltre { Taxonomy = "anomaly.detected" }));
 
-                    OlayToplayici.Ornek.GuvenlikOlayiEkle(certutil());
-                    Bekle(() => Getir(new OlayFiltre { Taxonomy = "anomaly.detected" }).Count > 0);
-                    Assert.Equal(AnomaliKuralDurumu.Aktif, AnomaliKuralMotoru.Ornek.DurumGetir("AAC-05"));
-                    var olay = OlayDeposu.Ornek.OlaylariGetir(new OlayFiltre { Taxonomy = "anomaly.detected" }).Kayitlar.Single();
-                    Assert.Equal("AAC-05", olay.EkAlanlar["KuralId"]);
-                }
-                finally
-                {
-                    AnomaliKuralMotoru.Ornek.Durdur();
-                }
+                OlayToplayici.Ornek.GuvenlikOlayiEkle(certutil());
+                Bekle(() => Getir(new OlayFiltre { Taxonomy = "anomaly.detected" }).Count > 0);
+                Assert.Equal(AnomaliKuralDurumu.Aktif, AnomaliKuralMotoru.Ornek.DurumGetir("AAC-05"));
+                var olay = OlayDeposu.Ornek.OlaylariGetir(new OlayFiltre { Taxonomy = "anomaly.detected" }).Kayitlar.Single();
+                Assert.Equal("AAC-05", olay.EkAlanlar["KuralId"]);
+            }
+            finally
+            {
+                AnomaliKuralMotoru.Ornek.Durdur();
             }
         }
 
@@ -112,36 +108,34 @@ namespace SolleTec.Tests
             string izlenen = Directory.CreateDirectory(Path.Combine(_klasor, "izlenen")).FullName;
             string yol = Path.Combine(izlenen, "belge.txt");
             File.WriteAllText(yol, "ilk");
-            using (new KenaraKoy(AppPaths.GetDataDirectoryPath("PeldanoKatmanOnbellek")))
+            PeldanoKatmanYonetici.Ornek.AyarlariUygula(Ayarla(s => { s.PeldanoKatmanEtkin = true; s.PeldanoKatmanIzlenenYollar = new[] { izlenen }; }));
+            try
             {
-                PeldanoKatmanYonetici.Ornek.AyarlariUygula(Ayarla(s => { s.PeldanoKatmanEtkin = true; s.PeldanoKatmanIzlenenYollar = new[] { izlenen }; }));
-                try
-                {
-                    Ekle(new OlayKaydi { OlayTuru = "DosyaOlustu", Dosya = new DosyaBilgisi { Yol = yol } });
-                    // The store takes the next record only after the backup of this one has run.
-                    Ekle(new OlayKaydi { OlayTuru = "SurecBitti" });
-                    File.WriteAllText(yol, "sifreli");
+                Ekle(new OlayKaydi { OlayTuru = "DosyaOlustu", Dosya = new DosyaBilgisi { Yol = yol } });
+                // The store takes the next record only after the backup of this one has run.
+                Ekle(new OlayKaydi { OlayTuru = "SurecBitti" });
+                File.WriteAllText(yol, "sifreli");
 
-                    Assert.Equal(1, PeldanoKatmanYonetici.Ornek.GeriYukleToplu(new[] { yol }, "vaka", out var hatalar));
-                    Assert.Empty(hatalar);
-                    Assert.Equal("ilk", File.ReadAllText(yol));
-                }
-                finally
-                {
-                    PeldanoKatmanYonetici.Ornek.AyarlariUygula(new UserSettings());
-                }
+                Assert.Equal(1, PeldanoKatmanYonetici.Ornek.GeriYukleToplu(new[] { yol }, "vaka", out var hatalar));
+                Assert.Empty(hatalar);
+                Assert.Equal("ilk", File.ReadAllText(yol));
+            }
+            finally
+            {
+                PeldanoKatmanYonetici.Ornek.AyarlariUygula(new UserSettings());
             }
         }
     }
 
     /// <summary>
-    /// The EDR layer through its singletons: the settings file is set aside (TestEnvironment) and
-    /// the event store sits in a temporary folder named by EdrEdxOlayDeposuYolu; files the code
-    /// keeps under the program's data folder are set aside and put back (KenaraKoy).
+    /// The EDR layer through its singletons: the settings file and the program data folder (the
+    /// anomaly rule state, the versioned cache) are set aside, and the event store sits in a
+    /// temporary folder named by EdrEdxOlayDeposuYolu.
     /// </summary>
     public abstract class EdrOrtami : IDisposable
     {
         private readonly TestEnvironment _ortam = new TestEnvironment();
+        private readonly DataFolder _veri = new DataFolder();
         protected readonly string _klasor = Path.Combine(Path.GetTempPath(), "solletec-edr-" + Guid.NewGuid().ToString("N"));
 
         protected EdrOrtami()
@@ -152,6 +146,7 @@ namespace SolleTec.Tests
         public void Dispose()
         {
             _ortam.Dispose();
+            _veri.Dispose();
             if (Directory.Exists(_klasor)) Directory.Delete(_klasor, true);
         }
 
@@ -195,36 +190,6 @@ namespace SolleTec.Tests
         {
             for (int i = 0; i < 400 && !kosul(); i++) Thread.Sleep(50);
             Assert.True(kosul());
-        }
-
-        /// <summary>
-        /// Moves a file or folder the code keeps outside the temp folder aside, and back after; a
-        /// data folder the test made is removed again when it is left empty.
-        /// </summary>
-        protected sealed class KenaraKoy : IDisposable
-        {
-            private readonly string _yol;
-            private readonly string _yedek;
-            private readonly bool _ustVardi;
-
-            public KenaraKoy(string yol)
-            {
-                _yol = yol;
-                _ustVardi = Directory.Exists(Path.GetDirectoryName(yol));
-                _yedek = yol + ".test-" + Guid.NewGuid().ToString("N");
-                if (File.Exists(yol)) File.Move(yol, _yedek);
-                else if (Directory.Exists(yol)) Directory.Move(yol, _yedek);
-            }
-
-            public void Dispose()
-            {
-                if (File.Exists(_yol)) File.Delete(_yol);
-                if (Directory.Exists(_yol)) Directory.Delete(_yol, true);
-                if (File.Exists(_yedek)) File.Move(_yedek, _yol);
-                else if (Directory.Exists(_yedek)) Directory.Move(_yedek, _yol);
-                string ust = Path.GetDirectoryName(_yol);
-                if (!_ustVardi && Directory.Exists(ust) && !Directory.EnumerateFileSystemEntries(ust).Any()) Directory.Delete(ust);
-            }
         }
     }
 }
