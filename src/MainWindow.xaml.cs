@@ -825,7 +825,7 @@ namespace SolleTec
                 var license = WordPressLicenseService.Instance.GetCurrentLicense();
                 string cultureUnknown = L("CommonUnknown");
 
-                if (license == null || !license.IsValid)
+                if (license == null)
                 {
                     lblLicenseStatus.Text = L("LicenseStatusUnknown");
                     lblLicenseStatus.Foreground = System.Windows.Media.Brushes.Gray;

@@ -1275,7 +1275,7 @@ namespace SolleTec.Controls
                 {
                     // A failed result is logged and skipped without being counted, and the file
                     // keeps its status.
-                    var quarantineResult = QuarantineService.QuarantineFile(result.Path, result.Path, result.TehditAdi);
+                    var quarantineResult = QuarantineService.QuarantineFile(result.Path, result.Path, result.VirusLevel);
                     if (!quarantineResult.Success)
                     {
                         LoggingService.LogInfo($"Auto quarantine skipped/failed for ransomware candidate: {result.Path}; {quarantineResult.ErrorMessage}", nameof(Protection));

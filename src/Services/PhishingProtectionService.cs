@@ -745,10 +745,11 @@ namespace SolleTec.Services
                 BlockedSitesList localBlocked = LoadBlockedSites();
                 // Matches on the full URL or the registered domain, so blocking one page blocks
                 // the whole domain. Entries whose Url or Domain is null would throw here and fall
-                // through to the CheckError result.
+                // through to the CheckError result. Domains the user added to the phishing list
+                // block the same way.
                 if (localBlocked.Sites.Any(s =>
                     s.Url.Equals(url, StringComparison.OrdinalIgnoreCase) ||
-                    s.Domain.Equals(domain, StringComparison.OrdinalIgnoreCase)))
+                    s.Domain.Equals(domain, StringComparison.OrdinalIgnoreCase)) || IsKnownPhishingDomain(domain))
                 {
                     result.IsSafe = false;
                     result.Confidence = 0;
@@ -879,6 +880,14 @@ namespace SolleTec.Services
             }
 
             return string.Join(".", parts.Skip(parts.Length - 2));
+        }
+
+        private bool IsKnownPhishingDomain(string domain)
+        {
+            lock (_lock)
+            {
+                return _database?.KnownPhishingDomains?.Contains(domain, StringComparer.OrdinalIgnoreCase) == true;
+            }
         }
 
         private UsomEntry TryGetUsomEntry(string domain)

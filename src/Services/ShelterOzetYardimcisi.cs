@@ -95,7 +95,7 @@ namespace SolleTec.Services
             // Invariant ISO parsing is tried first, then the current culture assuming local time;
             // if both fail the text shows as not available.
             if (!DateTime.TryParse(iso, System.Globalization.CultureInfo.InvariantCulture,
-                    System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.RoundtripKind, out var t) &&
+                    System.Globalization.DateTimeStyles.RoundtripKind, out var t) &&
                 !DateTime.TryParse(iso, System.Globalization.CultureInfo.CurrentCulture,
                     System.Globalization.DateTimeStyles.AssumeLocal, out t))
             {

@@ -449,13 +449,9 @@ namespace SolleTec.Views
                     Localizer.Get("ScanHistoryClearConfirmMessage"),
                     Localizer.Get("ScanHistoryClearConfirmTitle")))
                 {
-                    // The file is deleted before the in-memory lists are cleared; if deletion
-                    // fails, the catch leaves the grid showing the old entries, which still
-                    // matches the disk.
-                    if (File.Exists(historyDbPath))
-                    {
-                        File.Delete(historyDbPath);
-                    }
+                    // The service deletes the history file and its .bak, so the next load
+                    // cannot bring the cleared history back.
+                    ScanHistoryService.ClearHistory();
 
                     // Only the in-memory lists are reset here; the file is not rewritten. It is
                     // deleted above.

@@ -106,12 +106,12 @@ namespace SolleTec.Views
                     string status = TaramaKayitCsv.DurumDuzelt(values[3]);
                     string threatLevel = TaramaKayitCsv.TehditSeviyesiDuzelt(values[4]);
                     // True only when a seventh field exists and parses as "true" in any case. A
-                    // missing or unparsable value gives false. The hash fields in columns 8 to 10
-                    // are optional.
+                    // missing or unparsable value gives false. The threat name, engine and detail
+                    // in columns 8 to 10 are optional.
                     bool isInfected = values.Count >= 7 && bool.TryParse(values[6], out bool infected) && infected;
-                    string sha256 = values.Count >= 8 ? values[7] : string.Empty;
-                    string md5 = values.Count >= 9 ? values[8] : string.Empty;
-                    string sha1 = values.Count >= 10 ? values[9] : string.Empty;
+                    string threatName = values.Count >= 8 ? values[7] : string.Empty;
+                    string engine = values.Count >= 9 ? values[8] : string.Empty;
+                    string detail = values.Count >= 10 ? values[9] : string.Empty;
 
                     results.Add(new
                     {
@@ -124,9 +124,9 @@ namespace SolleTec.Views
                         ThreatLevelDisplay = GetThreatLevelDisplay(threatLevel),
                         ScannedAt = values[5],
                         IsInfected = isInfected,
-                        Sha256 = DisplayOrNotAvailable(sha256),
-                        Md5 = DisplayOrNotAvailable(md5),
-                        Sha1 = DisplayOrNotAvailable(sha1)
+                        ThreatName = DisplayOrNotAvailable(threatName),
+                        Engine = DisplayOrNotAvailable(engine),
+                        Detail = DisplayOrNotAvailable(detail)
                     });
                 }
             }
@@ -136,7 +136,7 @@ namespace SolleTec.Views
 
         private static string DisplayOrNotAvailable(string value)
         {
-            // A blank or whitespace-only hash is shown as the localized not-available text.
+            // A blank or whitespace-only value is shown as the localized not-available text.
             return string.IsNullOrWhiteSpace(value) ? Localizer.Get("CommonNotAvailable") : value;
         }
 
