@@ -79,5 +79,19 @@ namespace SolleTec.Tests
             Assert.Empty(Service.LoadBlockedSites().Sites);
             Assert.True(Service.CheckUrl("http://blocked.example/other").IsSafe);
         }
+
+        [Fact]
+        public void DomainAddedToThePhishingListIsBlocked()
+        {
+            Service.AddPhishingDomain("added-phish.example");
+            try
+            {
+                Assert.False(Service.CheckUrl("https://added-phish.example/login").IsSafe);
+            }
+            finally
+            {
+                Service.RemovePhishingDomain("added-phish.example");
+            }
+        }
     }
 }
