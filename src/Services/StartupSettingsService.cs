@@ -256,7 +256,6 @@ namespace SolleTec.Services
                     EdrEdx.Altyapi.AnomaliKuralMotoru.Ornek.Baslat();
                     AutomatedResponseService.Instance.Baslat();
                     SecurityEventUploadService.Instance.Baslat();
-                    SiemDurumYayinci.Instance.Baslat();
                     DeviceCommandPollService.Instance.Baslat();
                     AssetInventoryService.Instance.Baslat();
                 }
@@ -267,7 +266,6 @@ namespace SolleTec.Services
                     AssetInventoryService.Instance.Durdur();
                     DeviceCommandPollService.Instance.Durdur();
                     AutomatedResponseService.Instance.Durdur();
-                    SiemDurumYayinci.Instance.Durdur();
                     SecurityEventUploadService.Instance.Durdur();
                     EdrEdx.Altyapi.AnomaliKuralMotoru.Ornek.Durdur();
                     EdrEdx.Altyapi.KorelasyonMotoru.Ornek.Durdur();
