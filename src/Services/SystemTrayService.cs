@@ -41,10 +41,8 @@ using SolleTec.Localization;
 using SolleTec.Views;
 using ScanHistoryWindow = SolleTec.Views.ScanHistoryWindow;
 using QuarantineManagerWindow = SolleTec.Views.QuarantineManagerWindow;
-using SettingsWindow = SolleTec.Views.SettingsWindow;
 using SystemDiagnosticsWindow = SolleTec.Views.SystemDiagnosticsWindow;
 using LogViewerWindow = SolleTec.Views.LogViewerWindow;
-using AboutWindow = SolleTec.Views.AboutWindow;
 using UpdateWindow = SolleTec.Views.UpdateWindow;
 
 namespace SolleTec.Services

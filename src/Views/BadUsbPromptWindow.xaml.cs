@@ -88,4 +88,11 @@ namespace SolleTec.Views
             Close();
         }
     }
+
+    public enum BadUsbDecision
+    {
+        Allow,
+        Block,
+        Timeout
+    }
 }

@@ -13,4 +13,10 @@ namespace SolleTec.Views
         public string Content { get; set; }
         public DiagnosticStatus Status { get; set; }
     }
+
+    public enum DiagnosticStatus
+    {
+        Ok,
+        Error
+    }
 }
