@@ -31,9 +31,6 @@ namespace SolleTec
                 settings = SettingsManager.Update(s => s.SelectedLanguage = dil);
             }
 
-            // Real-time protection is started by the splash screen.
-            StartupSettingsService.ApplyStartupSettings(false);
-
             if (SiemTelemetriAyari.BilgilendirmeGosterilmeli(settings))
             {
                 var bilgi = new Views.TelemetriBilgiWindow();
@@ -44,6 +41,10 @@ namespace SolleTec
                     SiemTelemetriAyari.UygulaGercek(bilgi.TelemetriAcik.Value);
                 }
             }
+
+            // Started after the telemetry notice is answered, so no upload round runs while the
+            // user is still deciding. Real-time protection is started by the splash screen.
+            StartupSettingsService.ApplyStartupSettings(false);
 
             BrowserUrlProtectionService.Start(Dispatcher);
             ThreatPromptService.Start();

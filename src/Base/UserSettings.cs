@@ -81,7 +81,7 @@ namespace SolleTec.Base
         public bool EdrEdxEtkin { get; set; } = true;
         /// <summary>Empty means the event store folder under the program's data folder.</summary>
         public string EdrEdxOlayDeposuYolu { get; set; } = "";
-        public bool AnomaliKurallariOgrenmeModu { get; set; } = true;
+        public bool AnomaliKurallariOgrenmeModu { get; set; } = false;
 
         // PeldanoKatman (behaviour layer and versioned cache)
         public bool PeldanoKatmanEtkin { get; set; }

@@ -193,7 +193,7 @@ namespace SolleTec.Controls
             }
         }
 
-        // Yalnızca "PeldanoKatman_" öneki taşıyan filtrelenmiş olay alındığında liste güncellenir.
+        // Yalnızca Peldano Katman kaynaklı olay alındığında liste güncellenir.
         private void OlayToplayici_OlayYayinda(object sender, OlayKaydi e)
         {
             if (e == null)
@@ -201,9 +201,9 @@ namespace SolleTec.Controls
                 return;
             }
 
-            // Only events whose type starts with the layer prefix, in any letter case, schedule a
-            // refresh; all other collector traffic is ignored here.
-            if (!e.OlayTuru.StartsWith("PeldanoKatman_", StringComparison.OrdinalIgnoreCase))
+            // Only events whose producer carries the layer prefix schedule a refresh; all other
+            // collector traffic is ignored here.
+            if (!SecurityEventFactory.PeldanoKatmanKaynakliMi(e))
             {
                 return;
             }
@@ -747,7 +747,7 @@ namespace SolleTec.Controls
         }
 
         // Peldano Katman olaylarını olay deposundan filtreler — arama metni
-        // sabit olarak "PeldanoKatman_" öneki taşır, böylece diğer
+        // katmanın kaynak önekidir (EkAlanlar["kaynak"]), böylece diğer
         // sistem olayları bu sayfanın listesine karışmaz.
         private async Task YenileOlaylarAsync()
         {
@@ -769,7 +769,7 @@ namespace SolleTec.Controls
                     Bitis = TarihSecBitis(dpBitis.SelectedDate),
                     Onem = SeciliEtiket(cmbOnem),
                     OlayTuru = SeciliEtiket(cmbOlayTuru),
-                    AramaMetni = "PeldanoKatman_",
+                    AramaMetni = SecurityEventFactory.KaynakPeldanoKatman,
                     Sayfa = _sayfa,
                     SayfaBoyutu = SayfaBoyutu
                 };

@@ -749,7 +749,7 @@ namespace SolleTec.Services
                 // block the same way.
                 if (localBlocked.Sites.Any(s =>
                     s.Url.Equals(url, StringComparison.OrdinalIgnoreCase) ||
-                    s.Domain.Equals(domain, StringComparison.OrdinalIgnoreCase)) || IsKnownPhishingDomain(domain))
+                    s.Domain.Equals(domain, StringComparison.OrdinalIgnoreCase)) || IsKnownPhishingDomain(ExtractHost(url)))
                 {
                     result.IsSafe = false;
                     result.Confidence = 0;
@@ -831,6 +831,11 @@ namespace SolleTec.Services
 
         private string ExtractDomain(string url)
         {
+            return NormalizeDomain(ExtractHost(url));
+        }
+
+        private static string ExtractHost(string url)
+        {
             try
             {
                 if (!url.StartsWith("http://") && !url.StartsWith("https://"))
@@ -839,7 +844,7 @@ namespace SolleTec.Services
                 }
 
                 var uri = new Uri(url);
-                return NormalizeDomain(uri.Host);
+                return uri.Host.TrimEnd('.');
             }
             catch
             {
@@ -882,11 +887,15 @@ namespace SolleTec.Services
             return string.Join(".", parts.Skip(parts.Length - 2));
         }
 
-        private bool IsKnownPhishingDomain(string domain)
+        private bool IsKnownPhishingDomain(string host)
         {
+            // An entry matches its own host and that host's subdomains: "login.evil.example"
+            // covers "a.login.evil.example" but not "evil.example".
             lock (_lock)
             {
-                return _database?.KnownPhishingDomains?.Contains(domain, StringComparer.OrdinalIgnoreCase) == true;
+                return _database?.KnownPhishingDomains?.Any(d =>
+                    host.Equals(d, StringComparison.OrdinalIgnoreCase) ||
+                    host.EndsWith("." + d, StringComparison.OrdinalIgnoreCase)) == true;
             }
         }
 

@@ -346,15 +346,17 @@ namespace SolleTec.Services
         // === Viewer (XAML) convenience properties ===
         public string ScanTypeDisplay => TaramaTuru.Goster(ScanType);
 
-        /// <summary>Stable status key: Error, ThreatsFound or Clean.</summary>
+        /// <summary>Stable status key: Error, Cancelled, ThreatsFound or Clean.</summary>
         public string StatusKey
         {
-            // Precedence is error, then threats, then clean; an errored scan that found threats
-            // still reports Error.
+            // Precedence is error, then cancelled, then threats, then clean; an errored scan that
+            // found threats still reports Error.
             get
             {
                 if (!string.IsNullOrEmpty(ErrorMessage))
                     return "Error";
+                if (Status == "Cancelled")
+                    return "Cancelled";
                 if (ThreatsFound > 0)
                     return "ThreatsFound";
                 return "Clean";
@@ -372,6 +374,8 @@ namespace SolleTec.Services
                         return SolleTec.Localization.Localizer.Get("ScanStatusError");
                     case "ThreatsFound":
                         return SolleTec.Localization.Localizer.Get("ScanStatusThreatsFound");
+                    case "Cancelled":
+                        return SolleTec.Localization.Localizer.Get("ScanStatusCancelled");
                     default:
                         return SolleTec.Localization.Localizer.Get("ScanStatusClean");
                 }
@@ -381,8 +385,8 @@ namespace SolleTec.Services
         /// Colour and style follow the same precedence as StatusKey and must be kept in step with
         /// it.
         /// </summary>
-        public string StatusColor => !string.IsNullOrEmpty(ErrorMessage) ? "#DC3545" : ThreatsFound > 0 ? "#FD7E14" : "#28A745";
-        public string StatusStyle => !string.IsNullOrEmpty(ErrorMessage) ? "StatusError" : ThreatsFound > 0 ? "StatusThreats" : "StatusClean";
+        public string StatusColor => !string.IsNullOrEmpty(ErrorMessage) ? "#DC3545" : Status == "Cancelled" ? "#6C757D" : ThreatsFound > 0 ? "#FD7E14" : "#28A745";
+        public string StatusStyle => !string.IsNullOrEmpty(ErrorMessage) ? "StatusError" : Status == "Cancelled" ? "StatusCancelled" : ThreatsFound > 0 ? "StatusThreats" : "StatusClean";
         public string DurationString
         {
             get

@@ -125,6 +125,7 @@ namespace SolleTec.Views
 
         private async Task RestoreThenDecryptAsync(string dir)
         {
+            await RestoreDirAsync(dir);
             DecryptFolderText.Text = dir;
             await ShowcaseDecryptOneAndOpenAsync(dir);
         }

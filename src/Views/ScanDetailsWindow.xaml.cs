@@ -225,7 +225,7 @@ namespace SolleTec.Views
                         {
                             // Field order must match the ScanDetailsExportResultsHeader line:
                             // status, file name, size, path, level, threat name, threat type.
-                            sb.AppendLine($"{result.Status},\"{result.FileName}\",{result.Size},\"{result.Path}\",{result.VirusLevel},\"{result.TehditAdi}\",\"{result.TehditTuru}\"");
+                            sb.AppendLine(string.Join(",", new object[] { result.Status, result.FileName, result.Size, result.Path, result.VirusLevel, result.TehditAdi, result.TehditTuru }.Select(ScanHistoryWindow.CsvEscape)));
                         }
                     }
                     

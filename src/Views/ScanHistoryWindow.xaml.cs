@@ -191,9 +191,11 @@ namespace SolleTec.Views
                         if (!string.IsNullOrEmpty(statusTag) && statusTag != "All")
                         {
                             // Status, unlike type, needs an exact case-insensitive match against
-                            // StatusKey; entries with no StatusKey drop out whenever a status
-                            // other than All is chosen.
-                            filtered = filtered.Where(s => s.StatusKey != null && s.StatusKey.Equals(statusTag, StringComparison.OrdinalIgnoreCase));
+                            // StatusKey; Completed keeps every scan that ran to its end, with or
+                            // without threats.
+                            filtered = statusTag == "Completed"
+                                ? filtered.Where(s => s.StatusKey == "Clean" || s.StatusKey == "ThreatsFound")
+                                : filtered.Where(s => s.StatusKey != null && s.StatusKey.Equals(statusTag, StringComparison.OrdinalIgnoreCase));
                         }
                     }
                 }
@@ -425,7 +427,7 @@ namespace SolleTec.Views
             }
         }
 
-        private static string CsvEscape(object value)
+        internal static string CsvEscape(object value)
         {
             var str = value?.ToString() ?? string.Empty;
             // Every value is quoted and inner quotes are doubled per CSV rules: a"b becomes

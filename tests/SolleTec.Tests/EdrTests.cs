@@ -63,7 +63,7 @@ namespace SolleTec.Tests
         [Fact]
         public void LearningRuleTurnsActiveAfterEnoughSightingsAndThenRaisesAnEvent()
         {
-            Ayarla(s => s.AnomaliKurallariOgrenmeModu = false);
+            // Default settings: the learning mode is off unless the user turns it on.
             AnomaliKuralMotoru.Ornek.Baslat();
             try
             {
@@ -100,6 +100,30 @@ namespace SolleTec.Tests
             Assert.Equal(70, sonuc.RiskPuani);
             Assert.True(sonuc.EsikAsildiMi);
             Assert.Equal("Yuksek", sonuc.Onem);
+        }
+
+        [Fact]
+        public void LayerFileEventsAndVerdictMeetThePeldanoPageSearch()
+        {
+            string izlenen = Directory.CreateDirectory(Path.Combine(_klasor, "katman")).FullName;
+            var ayarlar = Ayarla(s => { s.EdrEdxEtkin = false; s.PeldanoKatmanEtkin = true; s.PeldanoKatmanIzlenenYollar = new[] { izlenen }; });
+            OlayToplayici.Ornek.AyarlariUygula(ayarlar);
+            PeldanoKatmanYonetici.Ornek.AyarlariUygula(ayarlar);
+            try
+            {
+                for (int i = 0; i < 12; i++) File.WriteAllText(Path.Combine(izlenen, "belge" + i + ".txt"), "x");
+                var disari = Ekle(new OlayKaydi { OlayTuru = "DosyaOlustu" });
+
+                // The page's own filter: its fixed search text and its type items.
+                Func<string, List<string>> sayfa = tur => Getir(new OlayFiltre { OlayTuru = tur, AramaMetni = SecurityEventFactory.KaynakPeldanoKatman, SayfaBoyutu = 1000 });
+                Bekle(() => sayfa("DosyaOlustu").Count >= 12 && sayfa("ransomware.detected").Count == 1);
+                Assert.DoesNotContain(disari.OlayKimligi, sayfa("DosyaOlustu"));
+            }
+            finally
+            {
+                OlayToplayici.Ornek.Durdur();
+                PeldanoKatmanYonetici.Ornek.AyarlariUygula(new UserSettings());
+            }
         }
 
         [Fact]

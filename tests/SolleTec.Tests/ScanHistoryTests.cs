@@ -32,6 +32,20 @@ namespace SolleTec.Tests
         }
 
         [Fact]
+        public void CancelledScanReadsBackAsCancelledNotClean()
+        {
+            using (new DataFolder())
+            {
+                var entry = Scan("Quick Scan", 3);
+                entry.ThreatsFound = 0;
+                entry.Status = "Cancelled";
+                ScanHistoryService.LogScanSession(entry);
+
+                Assert.Equal("Cancelled", Assert.Single(ScanHistoryService.GetAllScans()).StatusKey);
+            }
+        }
+
+        [Fact]
         public void DamagedHistoryIsReadFromTheBackupOfThePreviousSave()
         {
             using (new DataFolder())

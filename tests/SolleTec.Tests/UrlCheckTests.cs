@@ -93,5 +93,21 @@ namespace SolleTec.Tests
                 Service.RemovePhishingDomain("added-phish.example");
             }
         }
+
+        [Fact]
+        public void PhishingListEntryWithASubdomainBlocksThatHostAndItsSubdomainsOnly()
+        {
+            Service.AddPhishingDomain("login.sample-store.example");
+            try
+            {
+                Assert.False(Service.CheckUrl("https://login.sample-store.example/account").IsSafe);
+                Assert.False(Service.CheckUrl("https://eu.login.sample-store.example/").IsSafe);
+                Assert.True(Service.CheckUrl("https://sample-store.example/").IsSafe);
+            }
+            finally
+            {
+                Service.RemovePhishingDomain("login.sample-store.example");
+            }
+        }
     }
 }

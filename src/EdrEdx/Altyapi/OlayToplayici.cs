@@ -866,7 +866,9 @@ namespace SolleTec.EdrEdx.Altyapi
                 Risk = SecurityRiskLevel.FromOnem(onem),
                 CihazAdi = Environment.MachineName,
                 KullaniciAdi = Environment.UserName,
-                Dosya = DosyaBilgisiOlustur(yol)
+                Dosya = DosyaBilgisiOlustur(yol),
+                // The watched folders are the Peldano layer's, so every file event is one of its.
+                EkAlanlar = { [SecurityEventFactory.KaynakAnahtari] = SecurityEventFactory.KaynakPeldanoKatman + "Dosya" }
             };
         }
 

@@ -23,6 +23,18 @@ namespace SolleTec.EdrEdx.Altyapi
         public const string KaynakAnahtari = "kaynak";
         public const string KaynakContainment = "containment";
         public const string KaynakAg = "ag"; // servis IPC "network"
+        /// <summary>
+        /// Prefix of the producer of the Peldano layer's events: the file events of its watched
+        /// folders and its own verdicts. The Peldano page searches for it.
+        /// </summary>
+        public const string KaynakPeldanoKatman = "PeldanoKatman_";
+
+        public static bool PeldanoKatmanKaynakliMi(OlayKaydi k)
+        {
+            string kaynak;
+            return k?.EkAlanlar != null && k.EkAlanlar.TryGetValue(KaynakAnahtari, out kaynak)
+                && kaynak != null && kaynak.StartsWith(KaynakPeldanoKatman, StringComparison.Ordinal);
+        }
 
         /// <summary>Olayları kaynağına göre ayrıştırır (Operasyon akışı için).</summary>
         public static bool ServisAgDurumAilesiMi(OlayKaydi k)

@@ -169,6 +169,7 @@ namespace SolleTec.PeldanoKatman.Cekirdek
             };
             // Numbers use invariant culture so the stored fields read the same on every system
             // locale.
+            kayit.EkAlanlar[SecurityEventFactory.KaynakAnahtari] = SecurityEventFactory.KaynakPeldanoKatman + "Skor";
             kayit.EkAlanlar["davranis_skoru"] = sonuc.RiskPuani.ToString(System.Globalization.CultureInfo.InvariantCulture);
             kayit.EkAlanlar["dosya_olayi_60sn"] = sonuc.ToplamDosyaOlayi.ToString(System.Globalization.CultureInfo.InvariantCulture);
             kayit.EkAlanlar["yeniden_adlandirma_60sn"] = sonuc.YenidenAdlandirmaSayisi.ToString(System.Globalization.CultureInfo.InvariantCulture);
