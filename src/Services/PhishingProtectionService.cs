@@ -708,7 +708,8 @@ namespace SolleTec.Services
                 };
 
                 // Extract domain
-                string domain = ExtractDomain(url);
+                string host = ExtractHost(url);
+                string domain = NormalizeDomain(host);
                 if (string.IsNullOrEmpty(domain))
                 {
                     // An unparseable URL is reported as safe with confidence 50, not blocked.
@@ -749,7 +750,7 @@ namespace SolleTec.Services
                 // block the same way.
                 if (localBlocked.Sites.Any(s =>
                     s.Url.Equals(url, StringComparison.OrdinalIgnoreCase) ||
-                    s.Domain.Equals(domain, StringComparison.OrdinalIgnoreCase)) || IsKnownPhishingDomain(ExtractHost(url)))
+                    s.Domain.Equals(domain, StringComparison.OrdinalIgnoreCase)) || IsKnownPhishingDomain(host))
                 {
                     result.IsSafe = false;
                     result.Confidence = 0;

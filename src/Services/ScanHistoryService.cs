@@ -381,12 +381,21 @@ namespace SolleTec.Services
                 }
             }
         }
-        /// <summary>
-        /// Colour and style follow the same precedence as StatusKey and must be kept in step with
-        /// it.
-        /// </summary>
-        public string StatusColor => !string.IsNullOrEmpty(ErrorMessage) ? "#DC3545" : Status == "Cancelled" ? "#6C757D" : ThreatsFound > 0 ? "#FD7E14" : "#28A745";
-        public string StatusStyle => !string.IsNullOrEmpty(ErrorMessage) ? "StatusError" : Status == "Cancelled" ? "StatusCancelled" : ThreatsFound > 0 ? "StatusThreats" : "StatusClean";
+        /// <summary>Colour and style are derived from StatusKey, so they share its precedence.</summary>
+        public string StatusColor => StatusKey switch
+        {
+            "Error" => "#DC3545",
+            "Cancelled" => "#6C757D",
+            "ThreatsFound" => "#FD7E14",
+            _ => "#28A745"
+        };
+        public string StatusStyle => StatusKey switch
+        {
+            "Error" => "StatusError",
+            "Cancelled" => "StatusCancelled",
+            "ThreatsFound" => "StatusThreats",
+            _ => "StatusClean"
+        };
         public string DurationString
         {
             get
