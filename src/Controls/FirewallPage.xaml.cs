@@ -128,7 +128,15 @@ namespace SolleTec.Controls
                 _settings = SettingsManager.Load();
                 if (togglePortControl != null)
                 {
-                    togglePortControl.IsChecked = _settings.FirewallPortControlEnabled;
+                    _suppressToggleAutoSave = true;
+                    try
+                    {
+                        togglePortControl.IsChecked = _settings.FirewallPortControlEnabled;
+                    }
+                    finally
+                    {
+                        _suppressToggleAutoSave = false;
+                    }
                 }
 
                 _portRules.Clear();
