@@ -39,6 +39,7 @@ namespace SolleTec.Controls
         private bool _secimGeriYukleniyor;
         private bool _yenilemeBekliyor;
         private bool _iliskiDolduruluyor;
+        private int _zamanCizelgesiSurum;
 
         public OlayMerkeziPage()
         {
@@ -547,6 +548,7 @@ namespace SolleTec.Controls
         /// </summary>
         private async Task VakaZamanCizelgesiYukleAsync(string iliskiKimligi)
         {
+            int surum = ++_zamanCizelgesiSurum;
             _zamanCizelgesi.Clear();
             if (string.IsNullOrWhiteSpace(iliskiKimligi))
             {
@@ -554,6 +556,11 @@ namespace SolleTec.Controls
             }
 
             List<OlayKaydi> ayni = await Task.Run(() => OlayDeposu.Ornek.IliskiyeGoreGetir(iliskiKimligi));
+            if (surum != _zamanCizelgesiSurum)
+            {
+                return;
+            }
+
             foreach (OlayKaydi olayKaydi in ayni.OrderByDescending(o => o.Zaman))
             {
                 _zamanCizelgesi.Add(new OlayGorunum(olayKaydi));
@@ -572,6 +579,7 @@ namespace SolleTec.Controls
             txtAyrintiDosya.Text = "-";
             txtAyrintiSurec.Text = "-";
             _ekAlanlar.Clear();
+            _zamanCizelgesiSurum++;
             _zamanCizelgesi.Clear();
         }
 
