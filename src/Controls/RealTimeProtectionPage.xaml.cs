@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -31,6 +32,10 @@ namespace SolleTec.Controls
         /// service again.
         /// </summary>
         private bool _isUpdating = false;
+        /// <summary>
+        /// Lets one ToggleChanged run at a time; a later change waits and is then applied.
+        /// </summary>
+        private readonly SemaphoreSlim _toggleLock = new SemaphoreSlim(1, 1);
         /// <summary>
         /// Key name used for CONFIG_SET and read back from the CONFIG_GET reply; both places must
         /// stay spelled the same.
@@ -108,11 +113,11 @@ namespace SolleTec.Controls
         /// </summary>
         private async void ToggleChanged(object sender, RoutedEventArgs e)
         {
-            // Ignores events raised by code, and also a second click while an earlier change is
-            // still awaiting the monitor start or stop.
+            // Ignores events raised by code; a second click while an earlier change is still
+            // awaiting the monitor start or stop waits for it and is then applied.
             if (_isUpdating) return;
 
-            _isUpdating = true;
+            await _toggleLock.WaitAsync();
             try
             {
                 // All seven switches are written together whichever one changed; a missing control
@@ -201,7 +206,7 @@ namespace SolleTec.Controls
             }
             finally
             {
-                _isUpdating = false;
+                _toggleLock.Release();
             }
         }
 
