@@ -456,7 +456,7 @@ namespace SolleTec.Controls
 
         private void SaveCurrentSettings()
         {
-            if (currentSettings == null) return;
+            if (currentSettings == null || _isUpdating) return;
 
             // Validation runs on a freshly loaded copy with the UI values applied, so an invalid
             // combination never reaches currentSettings or disk. On failure the method returns
