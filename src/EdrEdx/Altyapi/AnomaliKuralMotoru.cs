@@ -119,7 +119,7 @@ namespace SolleTec.EdrEdx.Altyapi
             // Only process-start events pass; Taxonomy takes precedence over OlayTuru when both
             // are set.
             string tur = kayit.Taxonomy ?? kayit.OlayTuru ?? string.Empty;
-            if (!tur.StartsWith("process.", StringComparison.OrdinalIgnoreCase)
+            if (!tur.StartsWith("process.start", StringComparison.OrdinalIgnoreCase)
                 && !string.Equals(kayit.OlayTuru, "SurecBasladi", StringComparison.OrdinalIgnoreCase)
                 && tur.IndexOf("process.started", StringComparison.OrdinalIgnoreCase) < 0)
             {
@@ -373,14 +373,18 @@ namespace SolleTec.EdrEdx.Altyapi
                     if (!Enum.TryParse(kural.Durum, true, out AnomaliKuralDurumu durum))
                         durum = AnomaliKuralDurumu.Ogreniyor;
                     _durum[kural.Id] = durum;
-                    _istatistik[kural.Id] = new AnomaliKuralIstatistik
+                    // A rule with no sightings has no learning clock yet; the first match starts it.
+                    if (kural.GozlemSayisi > 0)
                     {
-                        OgrenmeBaslangicUtc = kural.OgrenmeBaslangicUtc == default
-                            ? DateTime.UtcNow
-                            : kural.OgrenmeBaslangicUtc,
-                        GozlemSayisi = kural.GozlemSayisi,
-                        SonEslesmeUtc = kural.SonEslesmeUtc,
-                    };
+                        _istatistik[kural.Id] = new AnomaliKuralIstatistik
+                        {
+                            OgrenmeBaslangicUtc = kural.OgrenmeBaslangicUtc == default
+                                ? DateTime.UtcNow
+                                : kural.OgrenmeBaslangicUtc,
+                            GozlemSayisi = kural.GozlemSayisi,
+                            SonEslesmeUtc = kural.SonEslesmeUtc,
+                        };
+                    }
                 }
             }
             catch (Exception ex)
