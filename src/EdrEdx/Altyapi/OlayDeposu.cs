@@ -85,19 +85,19 @@ namespace SolleTec.EdrEdx.Altyapi
                 }
             }
 
-            if (!string.Equals(_depoKlasoru, istenen, StringComparison.OrdinalIgnoreCase))
+            lock (_onbellekKilidi)
             {
-                // Another folder: the records cached from the old file must not answer for it.
-                lock (_onbellekKilidi)
+                if (!string.Equals(_depoKlasoru, istenen, StringComparison.OrdinalIgnoreCase))
                 {
+                    // Another folder: the records cached from the old file must not answer for it.
                     _onbellek = null;
                     _onbellekKonum = 0;
                     _onbellekBoyutu = -1;
                 }
-            }
 
-            _depoKlasoru = istenen;
-            _depoDosyasi = System.IO.Path.Combine(_depoKlasoru, DosyaAdi);
+                _depoKlasoru = istenen;
+                _depoDosyasi = System.IO.Path.Combine(_depoKlasoru, DosyaAdi);
+            }
         }
 
         /// <summary>
@@ -621,7 +621,8 @@ namespace SolleTec.EdrEdx.Altyapi
                 if (!string.IsNullOrWhiteSpace(status))
                 {
                     string effStatus = SecurityEventStatus.Normalize(
-                        !string.IsNullOrWhiteSpace(kayit.Status) ? kayit.Status : null);
+                        !string.IsNullOrWhiteSpace(kayit.Status) ? kayit.Status :
+                        (kayit.EkAlanlar != null && kayit.EkAlanlar.TryGetValue("status", out var ekStatus) ? ekStatus : null));
                     if (!string.Equals(effStatus, status, StringComparison.OrdinalIgnoreCase)) continue;
                 }
                 if (!string.IsNullOrWhiteSpace(risk))
