@@ -494,11 +494,12 @@ namespace SolleTec.EdrEdx.Altyapi
                 }
             }
 
-            // Any remembered path that starts with the scanned root but was not enumerated this
-            // time counts as deleted. The match is a plain prefix test, so scanning "C:\Data" also
-            // claims entries under "C:\Data2". Files that enumeration skipped because a folder
+            // Any remembered path under the scanned root but not enumerated this time counts as
+            // deleted. The root is matched with a trailing separator, so scanning "C:\Data" does
+            // not claim entries under "C:\Data2". Files that enumeration skipped because a folder
             // threw also land here as deletions.
-            string[] kaybolanlar = _dosyaDurumlari.Keys.Where(d => d.StartsWith(kok, StringComparison.OrdinalIgnoreCase) && !gorulenler.Contains(d)).ToArray();
+            string kokOnek = kok.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string[] kaybolanlar = _dosyaDurumlari.Keys.Where(d => d.StartsWith(kokOnek, StringComparison.OrdinalIgnoreCase) && !gorulenler.Contains(d)).ToArray();
             foreach (string dosya in kaybolanlar)
             {
                 _dosyaDurumlari.TryRemove(dosya, out _);
@@ -788,6 +789,19 @@ namespace SolleTec.EdrEdx.Altyapi
                 return;
             }
 
+            if (tur == OlayTuru.DosyaSilindi)
+            {
+                _dosyaDurumlari.TryRemove(yol, out _);
+            }
+            else
+            {
+                DosyaDurumu guncelDurum = DosyaDurumunuOku(yol);
+                if (guncelDurum != null)
+                {
+                    _dosyaDurumlari[yol] = guncelDurum;
+                }
+            }
+
             string anahtar = $"{tur}:{yol}";
             DateTime simdi = DateTime.UtcNow;
             if (OlayFazlaSik(anahtar, simdi))
@@ -802,6 +816,17 @@ namespace SolleTec.EdrEdx.Altyapi
 
         private void DosyaYenidenAdlandirildi(string eskiYol, string yeniYol)
         {
+            if (!string.IsNullOrWhiteSpace(eskiYol))
+            {
+                _dosyaDurumlari.TryRemove(eskiYol, out _);
+            }
+
+            DosyaDurumu yeniDurum = string.IsNullOrWhiteSpace(yeniYol) ? null : DosyaDurumunuOku(yeniYol);
+            if (yeniDurum != null)
+            {
+                _dosyaDurumlari[yeniYol] = yeniDurum;
+            }
+
             // The rename key includes both the old and the new path, so different renames of the
             // same file are throttled separately.
             string anahtar = $"{OlayTuru.DosyaYenidenAdlandirildi}:{eskiYol}->{yeniYol}";
