@@ -93,7 +93,7 @@ namespace SolleTec.EdrEdx.Altyapi
                 zincir.Asamalar.Add(new ZincirAsamaKaydi
                 {
                     Tur = AsamaAdi(asama),
-                    ZamanUtc = simdi.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                    ZamanUtc = simdi.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
                     Detay = KisaDetay(girdi)
                 });
                 zincir.AsamaTurleri.Add(asama);
