@@ -161,9 +161,9 @@ namespace SolleTec.EdrEdx.Altyapi
             {
                 case Low: return "Dusuk";
                 case High: return "Yuksek";
-                // Critical maps back to "Yuksek" because this older severity vocabulary has no
-                // critical word, so FromOnem(ToOnem("critical")) returns "high", not "critical".
-                case Critical: return "Yuksek";
+                // Critical maps back to "Kritik", the critical word of this older severity
+                // vocabulary, so FromOnem(ToOnem("critical")) returns "critical".
+                case Critical: return "Kritik";
                 default: return "Orta";
             }
         }
