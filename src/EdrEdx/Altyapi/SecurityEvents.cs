@@ -189,12 +189,12 @@ namespace SolleTec.EdrEdx.Altyapi
             bool bruteforce = false;
             // Only remote-login and file-sharing ports are counted. Connections on other ports
             // never touch the brute-force counters.
-            if (e.RemotePort == 22 || e.RemotePort == 23 || e.RemotePort == 3389 || e.RemotePort == 445)
+            if (e.LocalPort == 22 || e.LocalPort == 23 || e.LocalPort == 3389 || e.LocalPort == 445)
             {
                 // The direction check comes first, so outbound connections never add entries to
                 // the counter.
                 if (string.Equals(e.Direction, "accept", StringComparison.OrdinalIgnoreCase) &&
-                    BruteforceEsigiAsildiMi(e.RemoteIp, e.RemotePort))
+                    BruteforceEsigiAsildiMi(e.RemoteIp, e.LocalPort))
                 {
                     taxonomy = "network.bruteforce";
                     risk = "high";
