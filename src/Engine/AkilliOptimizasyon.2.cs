@@ -21,6 +21,10 @@ namespace SolleTec.Engine
                                                       ref SHQUERYRBINFO pSHQueryRBInfo);
 
         [DllImport ("shell32.dll", CharSet = CharSet.Unicode)]
+        private static extern int SHQueryRecycleBinW (string pszRootPath,
+                                                      ref SHQUERYRBINFO64 pSHQueryRBInfo);
+
+        [DllImport ("shell32.dll", CharSet = CharSet.Unicode)]
         private static extern int SHEmptyRecycleBinW (System.IntPtr hwnd, string pszRootPath,
                                                       uint dwFlags);
 
@@ -405,6 +409,13 @@ namespace SolleTec.Engine
         /// Geri dönüşüm kutusu — tüm sürücülerin toplam boyutu ve öğe sayısı.
         private static (long bayt, long adet) GeriDonusumOlc ()
         {
+            if (System.Environment.Is64BitProcess)
+            {
+                var bilgi64 = new SHQUERYRBINFO64 { cbSize = Marshal.SizeOf (typeof (SHQUERYRBINFO64)) };
+                return SHQueryRecycleBinW (null!, ref bilgi64) != 0
+                    ? (0, 0)
+                    : (bilgi64.i64Size, bilgi64.i64NumItems);
+            }
             var bilgi = new SHQUERYRBINFO { cbSize = Marshal.SizeOf (typeof (SHQUERYRBINFO)) };
             // A null root queries the bins on all drives. A nonzero HRESULT is reported as an
             // empty bin.
@@ -423,6 +434,15 @@ namespace SolleTec.Engine
         /// SHQUERYRBINFO — geri dönüşüm kutusu boyut ve öğe sayısı yapısı.
         [StructLayout (LayoutKind.Sequential, Pack = 4)]
         private struct SHQUERYRBINFO
+        {
+            public int cbSize;
+            public long i64Size;
+            public long i64NumItems;
+        }
+
+        /// SHQUERYRBINFO — 64 bit süreçteki doğal hizalı biçim.
+        [StructLayout (LayoutKind.Sequential, Pack = 8)]
+        private struct SHQUERYRBINFO64
         {
             public int cbSize;
             public long i64Size;
