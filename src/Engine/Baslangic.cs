@@ -199,8 +199,10 @@ namespace SolleTec.Engine
             try
             {
                 // Throws when the file has no embedded Authenticode certificate, which is reported
-                // as unsigned; only presence is checked, never the trust chain.
-                var c = new X509Certificate2(X509Certificate.CreateFromSignedFile(yol)); // zincir dogrulanmaz
+                // as unsigned; a file whose Authenticode signature or trust chain does not verify is
+                // also reported as unsigned.
+                var c = new X509Certificate2(X509Certificate.CreateFromSignedFile(yol));
+                if (!TrustedSoftwareGuard.IsAuthenticodeTrusted(yol)) return (false, sirket);
                 string subj = c.GetNameInfo(X509NameType.SimpleName, false);
                 // Falls back to the file's company name when the certificate has no simple name.
                 return (true, string.IsNullOrEmpty(subj) ? sirket : subj);
