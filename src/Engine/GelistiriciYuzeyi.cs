@@ -224,7 +224,7 @@ namespace SolleTec.Engine
                 if (satir.Length == 0 || satir[0] == '#') continue;
                 var p = satir.Split('|');
                 if (p.Length < 3) continue;
-                var anahtar = EkoNormalize(p[0]) + "|" + p[1];
+                var anahtar = EkoNormalize(p[0]) + "|" + p[1].ToLowerInvariant();
                 var surumlar = p[2].Split(',');
                 // A "*" marks every version as malicious and is stored as null. Null wins over any
                 // version set for the same key, whether it appears earlier or later.
