@@ -203,6 +203,8 @@ namespace SolleTec.Engine
                     filesScanned = counters.FilesScanned;
                     threatsFound = counters.ThreatsFound;
                 }
+
+                cancellationToken.ThrowIfCancellationRequested();
             }
             catch (OperationCanceledException)
             {
