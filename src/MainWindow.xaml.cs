@@ -632,12 +632,14 @@ namespace SolleTec
                         string mediaType = disk["MediaType"]?.ToString() ?? string.Empty;
                         string model = disk["Model"]?.ToString() ?? string.Empty;
                         // Any partition whose disk matches USB, removable media or "SD" in its
-                        // model makes the drive count as external. The "SD" check is a plain
-                        // substring match.
+                        // model makes the drive count as external. The "SD" check matches only the
+                        // whole words SD, SDHC, SDXC or microSD, so "SSD" and SanDisk model
+                        // numbers such as "SDSSDA240G" do not count.
                         if (interfaceType.IndexOf("USB", StringComparison.OrdinalIgnoreCase) >= 0 ||
                             mediaType.IndexOf("removable", StringComparison.OrdinalIgnoreCase) >= 0 ||
                             model.IndexOf("USB", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                            model.IndexOf("SD", StringComparison.OrdinalIgnoreCase) >= 0)
+                            System.Text.RegularExpressions.Regex.IsMatch(model, @"\b(micro)?SD(HC|XC)?\b",
+                                System.Text.RegularExpressions.RegexOptions.IgnoreCase))
                         {
                             return true;
                         }
