@@ -188,10 +188,10 @@ namespace SolleTec.PeldanoKatman.Cekirdek
             // extend its own 120 s mute; it ends at a fixed time unless a new burst of 25 follows.
             if (simdi < _firtinaSusturmaBitis) return true; // firtina susturmasi suruyor
             _firtinaIz[yol] = simdi;
-            // The firtina map is pruned only when its count is a multiple of 32, so stale paths
-            // older than FirtinaPenceresi stay counted until then. The count can therefore reach
-            // FirtinaDosyaEsigi (25) with entries from outside the 30 s window.
-            if ((_firtinaIz.Count & 31) == 0)
+            // The firtina map is pruned when its count is a multiple of 32 or reaches
+            // FirtinaDosyaEsigi (25), so only paths inside the 30 s window count toward the
+            // threshold.
+            if ((_firtinaIz.Count & 31) == 0 || _firtinaIz.Count >= FirtinaDosyaEsigi)
             {
                 var pencereEsik = simdi - FirtinaPenceresi;
                 foreach (var anahtar in _firtinaIz.Where(kv => kv.Value < pencereEsik).Select(kv => kv.Key).ToList())
