@@ -15,7 +15,8 @@ namespace SolleTec.Services
     /// BadUSB / keystroke-injection guard. A hidden message-only window receives Raw Input for
     /// every keystroke on the system (RIDEV_INPUTSINK, without stealing them from the focused app)
     /// and measures the typing rate per keyboard device. When an untrusted device types faster
-    /// than the threshold, all input is blocked and the user is asked to allow or block the device.
+    /// than the threshold, the user is asked to allow or block the device, keyboard input is held while
+    /// the question is open, and all input is blocked unless the device is allowed.
     /// </summary>
     public static class BadUsbGuardService
     {
@@ -229,6 +230,11 @@ namespace SolleTec.Services
                 if (header.dwType != 1 /* RIM_TYPEKEYBOARD */ || header.hDevice == IntPtr.Zero)
                     return;
 
+                // Only key presses are counted; RI_KEY_BREAK (0x01) in RAWKEYBOARD.Flags marks a release.
+                int keyFlags = Marshal.ReadInt16(buffer, Marshal.SizeOf(typeof(RAWINPUTHEADER)) + 2);
+                if ((keyFlags & 0x01) != 0)
+                    return;
+
                 DeviceTrack? track;
                 lock (Sync)
                 {
@@ -358,29 +364,33 @@ namespace SolleTec.Services
         }
 
         /// <summary>
-        /// Input is blocked before the dialog opens and stays blocked while it is modal. The
-        /// dialog's own buttons are expected to work under BlockInput.
+        /// While the dialog is modal, keystrokes are swallowed by a low-level keyboard hook, so the
+        /// device cannot answer it, and the mouse stays free for its buttons; all input is blocked
+        /// once any decision other than Allow is made.
         /// </summary>
         private static void ShowPrompt(string instancePath, int keys, double rate, DeviceTrack? track)
         {
             try
             {
-                lock (Sync)
-                {
-                    Native.BlockInput(true);
-                    _inputBlocked = true;
-                }
-
                 var window = new BadUsbPromptWindow(instancePath, keys, rate);
                 var owner = Application.Current?.MainWindow;
                 if (owner != null && owner.IsLoaded)
                     window.Owner = owner;
-                window.ShowDialog();
+                IntPtr klavyeKancasi = Native.SetWindowsHookEx(Native.WH_KEYBOARD_LL, TuslariYut, Native.GetModuleHandle(null), 0);
+                try
+                {
+                    window.ShowDialog();
+                }
+                finally
+                {
+                    if (klavyeKancasi != IntPtr.Zero)
+                        Native.UnhookWindowsHookEx(klavyeKancasi);
+                }
 
                 var decision = window.Decision;
                 bool trust = window.TrustDevice;
 
-                // Only Allow lifts the block here. After any other decision input stays blocked
+                // Only Allow leaves input unblocked. After any other decision input is blocked
                 // until a keyboard is removed or Stop runs.
                 if (decision == BadUsbDecision.Allow)
                 {
@@ -401,6 +411,11 @@ namespace SolleTec.Services
                 }
                 else
                 {
+                    lock (Sync)
+                    {
+                        Native.BlockInput(true);
+                        _inputBlocked = true;
+                    }
                     LoggingService.LogWarning("BadUSB ENGEL: " + instancePath + " keys=" + keys + " rate=" + rate.ToString("0"), "BadUsbGuard");
                     NotificationService.Instance.AddNotification(
                         Localizer.Get("BadUsbBlockedTitle"),
@@ -579,8 +594,31 @@ namespace SolleTec.Services
             public IntPtr wParam;
         }
 
+        /// <summary>
+        /// Low-level keyboard hook that drops every keystroke; held in a field so the delegate is
+        /// not collected while the hook is set.
+        /// </summary>
+        private static readonly Native.LowLevelKeyboardProc TuslariYut =
+            (nCode, wParam, lParam) => nCode < 0 ? Native.CallNextHookEx(IntPtr.Zero, nCode, wParam, lParam) : new IntPtr(1);
+
         private static class Native
         {
+            public const int WH_KEYBOARD_LL = 13;
+
+            public delegate IntPtr LowLevelKeyboardProc(int nCode, IntPtr wParam, IntPtr lParam);
+
+            [DllImport("user32.dll", SetLastError = true)]
+            public static extern IntPtr SetWindowsHookEx(int idHook, LowLevelKeyboardProc lpfn, IntPtr hMod, uint dwThreadId);
+
+            [DllImport("user32.dll", SetLastError = true)]
+            public static extern bool UnhookWindowsHookEx(IntPtr hhk);
+
+            [DllImport("user32.dll")]
+            public static extern IntPtr CallNextHookEx(IntPtr hhk, int nCode, IntPtr wParam, IntPtr lParam);
+
+            [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
+            public static extern IntPtr GetModuleHandle(string lpModuleName);
+
             [DllImport("user32.dll", SetLastError = true)]
             public static extern bool RegisterRawInputDevices([In] RAWINPUTDEVICE[] pRawInputDevices, int uiNumDevices, int cbSize);
 
