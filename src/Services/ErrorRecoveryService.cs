@@ -50,7 +50,7 @@ namespace SolleTec.Services
                 if (File.Exists(_recoveryStatePath))
                 {
                     var json = File.ReadAllText(_recoveryStatePath);
-                    _currentState = JsonConvert.DeserializeObject<RecoveryState>(json);
+                    _currentState = JsonConvert.DeserializeObject<RecoveryState>(json) ?? new RecoveryState();
                 }
                 else
                 {
