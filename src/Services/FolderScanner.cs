@@ -106,6 +106,7 @@ namespace SolleTec.Services
                 catch (Exception ex)
                 {
                     LoggingService.LogError("Critical error scanning folder", "FolderScanner", ex);
+                    throw;
                 }
 
                 // Order follows the bag, not the order the scanner reported files in.
