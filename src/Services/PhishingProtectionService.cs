@@ -358,17 +358,18 @@ namespace SolleTec.Services
             // Single-label hosts such as "localhost" have no registered part and are never
             // flagged.
             if (split.Length < 2) return null;
-            // Takes the last two labels, so for "login.garanti.com.tr" this is "com.tr" and the
-            // label is "com". Brands with three-label names are therefore compared only through
-            // nearRegistered, against "com.tr".
-            string registered = split.Length >= 2
-                ? split[split.Length - 2] + "." + split[split.Length - 1]
-                : d;
+            // Takes the last two labels, or three under a Turkish second-level suffix, so for
+            // "login.garanti.com.tr" this is "garanti.com.tr" and the label is "garanti".
+            int labelIndex = split.Length >= 3 && split[split.Length - 1] == "tr"
+                && new[] { "com", "net", "org", "gov", "edu", "k12" }.Contains(split[split.Length - 2])
+                ? split.Length - 3 : split.Length - 2;
+            string registered = string.Join(".", split.Skip(labelIndex));
+            string rawLabel = split[labelIndex];
 
             string normRegistered = NormalizeHomoglyphs(registered);
-            // The second-to-last label is compared with the brand's first label, for example
+            // The label before the suffix is compared with the brand's first label, for example
             // "g00gle" normalizes to "google" against "google".
-            string normLabel = NormalizeHomoglyphs(split[split.Length - 2]);
+            string normLabel = NormalizeHomoglyphs(rawLabel);
 
             TyposquatHit best = null;
             foreach (string brand in BrandDomains)
@@ -376,8 +377,7 @@ namespace SolleTec.Services
                 string brandLower = NormalizeHomoglyphs(brand);
                 string brandLabel = NormalizeHomoglyphs(brand.Split('.')[0]);
                 // The compare is against the raw brand name, not the normalized one, so a
-                // homoglyph spelling that normalizes to an exact brand has distance 0 and fails
-                // both the >= 1 tests.
+                // homoglyph spelling that normalizes to an exact brand is still checked below.
                 if (registered == brand) continue;
 
                 // Levenshtein mesafesi (küçük — typo) — registered ile
@@ -387,12 +387,12 @@ namespace SolleTec.Services
                 // A label match needs 1–2 edits, a label of at least 3 characters, and a length
                 // gap of at most 2. This keeps short labels from matching every short brand:
                 // "gogle" against "google" passes with distance 1.
-                bool nearBrand = distLabel >= 1 && distLabel <= 2 && normLabel.Length >= 3
+                bool nearBrand = (distLabel >= 1 || normLabel != rawLabel) && distLabel <= 2 && normLabel.Length >= 3
                     && Math.Abs(normLabel.Length - brandLabel.Length) <= 2;
                 // The registered-name route needs at least 5 characters, and the same 1–2 edit
-                // window. For example "paypa1.com" normalizes to "paypal.com", which is distance 0
-                // and is not flagged through this route.
-                bool nearRegistered = distReg >= 1 && distReg <= 2 && normRegistered.Length >= 5
+                // window. A homoglyph spelling such as "paypa1.com", which normalizes to
+                // "paypal.com" at distance 0, also matches through this route.
+                bool nearRegistered = (distReg >= 1 || normRegistered != registered) && distReg <= 2 && normRegistered.Length >= 5
                     && Math.Abs(normRegistered.Length - brandLower.Length) <= 2;
                 if (!(nearBrand || nearRegistered)) continue;
                 // When both routes match, the label distance is preferred.
@@ -839,7 +839,7 @@ namespace SolleTec.Services
         {
             try
             {
-                if (!url.StartsWith("http://") && !url.StartsWith("https://"))
+                if (!url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 {
                     url = "http://" + url;
                 }
