@@ -30,9 +30,17 @@ namespace SolleTec.Services
                 // Watch paths are expanded here, in the user's session, so that
                 // environment variables resolve to the user's own folders.
                 string configPath = GetConfigPath();
-                JObject root = File.Exists(configPath)
-                    ? JObject.Parse(File.ReadAllText(configPath))
-                    : new JObject();
+                JObject root = null;
+                try
+                {
+                    root = File.Exists(configPath)
+                        ? JObject.Parse(File.ReadAllText(configPath))
+                        : new JObject();
+                }
+                catch (Exception ex)
+                {
+                    LoggingService.LogWarning("Shared config could not be read: " + ex.Message, "ProtectionConfig");
+                }
 
                 // The set is case-insensitive, matching Windows path comparison, so %TEMP% and
                 // %TMP% collapse when they expand to the same folder.
@@ -69,7 +77,7 @@ namespace SolleTec.Services
                     // profile path is not a prefix of a longer sibling name.
                     string userPath = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).TrimEnd('\\') + "\\";
                     string launchParent = Path.GetDirectoryName(userPath.TrimEnd('\\'));
-                    var existing = root["realtime_watch_paths"] as JArray;
+                    var existing = root?["realtime_watch_paths"] as JArray;
                     if (existing != null && !string.IsNullOrEmpty(launchParent))
                     {
                         string launchParentTrim = launchParent.TrimEnd('\\') + "\\";
@@ -103,6 +111,8 @@ namespace SolleTec.Services
 
                 // The parsed config is cloned so only realtime_watch_paths changes and every other
                 // key is written back as read.
+                if (root == null)
+                    throw new InvalidDataException("Shared config file could not be parsed");
                 JObject copy = (JObject)root.DeepClone();
                 copy["realtime_watch_paths"] = new JArray(watchPaths.Cast<object>().ToArray());
 
