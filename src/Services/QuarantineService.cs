@@ -367,8 +367,8 @@ namespace SolleTec.Services
                     bool innerOk = data == null || !string.Equals(data["ok"]?.ToString(), "false", StringComparison.OrdinalIgnoreCase);
                     string qid = (data?["id"] ?? root?["id"])?.ToString();
 
-                    // A failed status with a non-empty id is not treated as a failure. Execution
-                    // continues and the item is recorded as quarantined under that id.
+                    // A failed status is always treated as a failure, even when an id is present.
+                    // Nothing is deleted or recorded in that case.
                     if (!topOk || !innerOk)
                     {
                         if (string.IsNullOrWhiteSpace(qid))
@@ -381,6 +381,7 @@ namespace SolleTec.Services
                             }
                             return null;
                         }
+                        return new QuarantineResult { Success = false, ErrorMessage = "Native quarantine failed" };
                     }
 
                     // Success without an id is treated like no answer. Nothing is deleted or
