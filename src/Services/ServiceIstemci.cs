@@ -57,9 +57,9 @@ namespace SolleTec.Services
         /// <summary>Verilen sürücünün kökü için SCAN_FOLDER_START komutu gönderir (sürücü harfi "X:\" biçimine getirilir).</summary>
         public static Task<bool> ScanUsbDriveAsync(string driveLetter, CancellationToken ct)
         {
-            // Trailing backslashes are trimmed before one is appended, so "E", "E:" and "E:\" map
-            // to "E:", then "E:\" for the colon forms, while a bare "E" becomes "E\".
-            string root = (driveLetter ?? string.Empty).Trim().TrimEnd('\\') + "\\";
+            // Trailing backslashes and colons are trimmed before ":\" is appended, so "E", "E:" and "E:\"
+            // all map to "E:\".
+            string root = (driveLetter ?? string.Empty).Trim().TrimEnd('\\').TrimEnd(':') + ":\\";
             // The scan is limited to the drive root at depth 0, files up to 1 MB, 10 seconds each
             // and at most 100 files.
             var req = new { komut = "SCAN_FOLDER_START", yol = root, maxFileMb = 1, timeoutPerFileSec = 10, depth = 0, maxFiles = 100 };
