@@ -571,7 +571,9 @@ namespace SolleTec.Services
                 DateTime value;
                 // Parsed values are forced to UTC so they can be compared with DateTime.UtcNow.
                 // Any error reads as "never updated".
-                return DateTime.TryParse(j["last_update_utc"]?.ToString(), null, DateTimeStyles.AdjustToUniversal, out value)
+                var token = j["last_update_utc"];
+                if (token != null && token.Type == JTokenType.Date) return token.Value<DateTime>().ToUniversalTime();
+                return DateTime.TryParse(token?.ToString(), null, DateTimeStyles.AdjustToUniversal, out value)
                     ? value.ToUniversalTime() : DateTime.MinValue;
             }
             catch { return DateTime.MinValue; }
