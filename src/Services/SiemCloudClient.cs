@@ -73,7 +73,7 @@ namespace SolleTec.Services
                 string yanit = KorumaServisiIstemci.GonderJson(
                     KimlikTeslimJsonu(
                         SecretVaultService.Get("CloudSiemInstallId"),
-                        SecretVaultService.Get("CloudSiemApiKey"),
+                        SecretVaultService.Resolve("CloudSiemApiKey", "ManagementApiKey", string.Empty),
                         LicenseEntitlementService.GetStableDeviceFingerprint(),
                         SiemCloudEndpoints.ResolveBaseUrl()));
                 // A missing or non-boolean "ok" is treated as rejection; a malformed reply throws
