@@ -534,7 +534,11 @@ namespace SolleTec.Services
             // Get cursor position and screen bounds
             var cursorPos = System.Windows.Forms.Cursor.Position;
             var screen = WinFormsScreen.FromPoint(cursorPos);
-            var workingArea = screen.WorkingArea;
+            // Screen and cursor values are in physical pixels; window placement uses device-independent units.
+            var fromDevice = PresentationSource.FromVisual(trayWindow)?.CompositionTarget?.TransformFromDevice ?? System.Windows.Media.Matrix.Identity;
+            var workingArea = System.Windows.Rect.Transform(new System.Windows.Rect(screen.WorkingArea.X, screen.WorkingArea.Y, screen.WorkingArea.Width, screen.WorkingArea.Height), fromDevice);
+            var bounds = System.Windows.Rect.Transform(new System.Windows.Rect(screen.Bounds.X, screen.Bounds.Y, screen.Bounds.Width, screen.Bounds.Height), fromDevice);
+            var cursor = fromDevice.Transform(new WpfPoint(cursorPos.X, cursorPos.Y));
 
             // Ensure window is measured before positioning
             trayWindow.UpdateLayout();
@@ -545,40 +549,40 @@ namespace SolleTec.Services
             double targetY;
 
             // Adjust if not enough space at bottom or if taskbar is at bottom
-            if (workingArea.Bottom < screen.Bounds.Bottom)
+            if (workingArea.Bottom < bounds.Bottom)
             {
                 // Taskbar at bottom: position above cursor
                 targetY = workingArea.Bottom - menuHeight - 5;
                 // Adjust X to the right edge if near it
-                targetX = screen.Bounds.Right - menuWidth - 10;
+                targetX = bounds.Right - menuWidth - 10;
                 
                 // Final check: if menu would block cursor, move it up
-                if (cursorPos.Y < targetY) targetY = cursorPos.Y - menuHeight - 5;
+                if (cursor.Y < targetY) targetY = cursor.Y - menuHeight - 5;
             }
-            else if (workingArea.Top > screen.Bounds.Top)
+            else if (workingArea.Top > bounds.Top)
             {
                 // Taskbar at top: position below cursor
-                targetY = cursorPos.Y + 10;
-                targetX = screen.Bounds.Right - menuWidth - 10;
+                targetY = cursor.Y + 10;
+                targetX = bounds.Right - menuWidth - 10;
             }
-            else if (workingArea.Right < screen.Bounds.Right)
+            else if (workingArea.Right < bounds.Right)
             {
                 // Taskbar at right: position to the left
                 targetX = workingArea.Right - menuWidth - 5;
                 // The menu is kept at least 10 px below the top of the working area, even when the
                 // cursor is near the top.
-                targetY = Math.Max(cursorPos.Y - menuHeight - 5, workingArea.Top + 10);
+                targetY = Math.Max(cursor.Y - menuHeight - 5, workingArea.Top + 10);
             }
             else
             {
                 // Taskbar at left or center: position to the right
                 targetX = workingArea.Left + 5;
-                targetY = Math.Max(cursorPos.Y - menuHeight - 5, workingArea.Top + 10);
+                targetY = Math.Max(cursor.Y - menuHeight - 5, workingArea.Top + 10);
             }
 
             // Final boundary clamping
-            trayWindow.Left = Math.Max(screen.Bounds.Left + 10, Math.Min(targetX, screen.Bounds.Right - menuWidth - 10));
-            trayWindow.Top = Math.Max(screen.Bounds.Top + 10, Math.Min(targetY, screen.Bounds.Bottom - menuHeight - 10));
+            trayWindow.Left = Math.Max(bounds.Left + 10, Math.Min(targetX, bounds.Right - menuWidth - 10));
+            trayWindow.Top = Math.Max(bounds.Top + 10, Math.Min(targetY, bounds.Bottom - menuHeight - 10));
         }
 
         private void UpdateTrayMenuWindowContent(TrayMenuWindow trayWindow, bool? isActiveOverride = null, string? threatTextOverride = null, string? lastScanTextOverride = null)
