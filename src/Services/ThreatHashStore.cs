@@ -156,9 +156,10 @@ namespace SolleTec.Services
             }
 
             var remaining = new List<string>();
+            var index = 0;
             foreach (var line in lines)
             {
-                cancellationToken.ThrowIfCancellationRequested();
+                index++;
 
                 PendingHashSubmission payload;
                 try
@@ -186,6 +187,7 @@ namespace SolleTec.Services
 
                 try
                 {
+                    cancellationToken.ThrowIfCancellationRequested();
                     // Built per entry; EnforceHttps logs its upgrade warning once for each line
                     // sent.
                     var url = EnforceHttps(storeUrl.TrimEnd('/')) + "/api/kav/v1/threat/hash/submit";
@@ -204,9 +206,15 @@ namespace SolleTec.Services
                 }
                 catch (OperationCanceledException)
                 {
-                    // Only the cancelled line is kept; unsent lines after it stay in the
-                    // processing file, which is not deleted on this path.
-                    remaining.Add(line);
+                    // The cancelled line and every unsent line after it go back to the queue
+                    // along with earlier failures, then the processing file is removed.
+                    remaining.AddRange(lines.Skip(index - 1));
+                    lock (Sync)
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(PendingServerQueuePath));
+                        File.AppendAllText(PendingServerQueuePath, string.Join(Environment.NewLine, remaining) + Environment.NewLine);
+                    }
+                    TryDeleteFile(processingPath);
                     throw;
                 }
                 catch (Exception ex)
