@@ -131,9 +131,9 @@ namespace SolleTec.Services
                 lock (_lock)
                 {
                     // Load, modify and save all happen under _lock, so concurrent blocks cannot
-                    // lose each other's counts. LoadBlockedTrackers returns an empty list when the
-                    // file is missing or unreadable.
-                    var blockedTrackers = LoadBlockedTrackers();
+                    // lose each other's counts. A missing file gives an empty list; an unreadable
+                    // file throws, so the catch below returns false and the file is not overwritten.
+                    var blockedTrackers = ReadBlockedTrackersOrThrow();
 
                     var blockedTracker = new BlockedTracker
                     {
@@ -195,6 +195,17 @@ namespace SolleTec.Services
             }
 
             return new BlockedTrackersList();
+        }
+
+        private BlockedTrackersList ReadBlockedTrackersOrThrow()
+        {
+            if (!File.Exists(_blockedTrackersPath))
+            {
+                return new BlockedTrackersList();
+            }
+
+            var json = File.ReadAllText(_blockedTrackersPath);
+            return JsonConvert.DeserializeObject<BlockedTrackersList>(json);
         }
 
         private void SaveBlockedTrackers(BlockedTrackersList blockedTrackers)
