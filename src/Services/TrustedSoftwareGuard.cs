@@ -48,7 +48,7 @@ namespace SolleTec.Services
 		}
 
 		private const uint WTD_UI_NONE = 2u;
-		private const uint WTD_REVOKE_WHOLECHAIN = 0x00000040u;
+		private const uint WTD_REVOKE_WHOLECHAIN = 0x00000001u;
 		private const uint WTD_CHOICE_FILE = 1u;
 		private const uint WTD_STATEACTION_VERIFY = 1u;
 		private const uint WTD_STATEACTION_CLOSE = 2u;
