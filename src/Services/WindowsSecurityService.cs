@@ -39,13 +39,9 @@ namespace SolleTec.Services
                     if (!yanit.Veri.UrunVar)
                     {
                         // Security Center hasn't registered the product yet.
-                        // Fall back to the stored settings and report the
-                        // engine as healthy.
+                        // Fall back to the stored settings for real-time
+                        // protection and keep the reported engine state.
                         status.RealTimeProtectionEnabled = settings.RealTimeProtection;
-                        status.AvEnabled = true;
-                        status.ServiceHealthy = true;
-                        status.DefinitionsUpToDate = true;
-                        status.ProductFound = true;
                     }
                 }
                 else
