@@ -141,7 +141,7 @@ namespace SolleTec.Views
                     var recents = _folders
                         .Concat(settings.RecentCustomScanFolders ?? new List<string>())
                         .Where(p => !string.IsNullOrWhiteSpace(p))
-                        .Select(p => p.TrimEnd('\\', '/'))
+                        .Select(p => p.TrimEnd('\\', '/').EndsWith(":") ? p.TrimEnd('\\', '/') + "\\" : p.TrimEnd('\\', '/'))
                         .GroupBy(p => p, StringComparer.OrdinalIgnoreCase)
                         .Select(g => g.First())
                         .Take(8)
