@@ -183,6 +183,7 @@ namespace SolleTec.Views
             if (_forwardHistory.Count > 0 && !_isNavigating)
             {
                 var forward = _forwardHistory.Pop();
+                _backHistory.Push(forward);
                 // Passing false leaves the remaining forward entries intact.
                 NavigateTo(forward, false);
             }
