@@ -17,6 +17,7 @@ namespace SolleTec.Views
     public partial class QuarantineManagerWindow : Window
     {
         private List<QuarantineEntry> allEntries = new List<QuarantineEntry>();
+        private int loadVersion;
 
         public QuarantineManagerWindow()
         {
@@ -55,6 +56,7 @@ namespace SolleTec.Views
         {
             try
             {
+                var version = ++loadVersion;
                 lblStatus.Text = Localizer.Get("QuarantineStatusLoading");
                 // allEntries is cleared before the await. Until the reload finishes,
                 // EmptyQuarantine_Click sees an empty list and reports the quarantine as already
@@ -65,6 +67,8 @@ namespace SolleTec.Views
                 // write below requires; the file scan itself runs on the thread pool so the window
                 // stays responsive.
                 var quarantineFiles = await Task.Run(() => QuarantineService.GetAllQuarantinedFiles()).ConfigureAwait(true);
+                if (version != loadVersion)
+                    return;
 
                 if (!quarantineFiles.Any())
                 {
