@@ -78,6 +78,10 @@ namespace SolleTec.Views
                     return JsonConvert.DeserializeObject<ScanHistory>(json);
                 }).ConfigureAwait(true);
 
+                // Cleared again on the UI thread after the read, so entries added by another load
+                // that finished while this one was reading are not kept alongside these.
+                allScans.Clear();
+
                 if (history == null)
                 {
                     if (lblScanCount != null)
