@@ -84,7 +84,7 @@ namespace SolleTec.Views
 
             // Slide-in animasyonu - sağ taraftan
             // Ekranın sağ kenarına göre pozisyonla
-            var screenWidth = System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea.Right;
+            var screenWidth = SystemParameters.WorkArea.Right;
             var startX = screenWidth + 50; // Ekranın dışından başla
             // Starts just past the right edge of the work area so the slide-in enters from off
             // screen.
@@ -120,21 +120,21 @@ namespace SolleTec.Views
         {
             try
             {
-                Left = System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea.Right - Width - 20;
+                Left = SystemParameters.WorkArea.Right - Width - 20;
                 // Before layout ActualHeight can be near zero, so values under 10 fall back to the
                 // declared Height.
                 var height = ActualHeight >= 10 ? ActualHeight : Height;
-                Top = System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea.Bottom - height - 20
+                Top = SystemParameters.WorkArea.Bottom - height - 20
                     - StackedOffsetBelow(this);
 
                 // Çalışma alanının dışına taşmasın
-                if (Left < System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea.Left)
+                if (Left < SystemParameters.WorkArea.Left)
                 {
-                    Left = System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea.Left + 20;
+                    Left = SystemParameters.WorkArea.Left + 20;
                 }
-                if (Top < System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea.Top)
+                if (Top < SystemParameters.WorkArea.Top)
                 {
-                    Top = System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea.Top + 20;
+                    Top = SystemParameters.WorkArea.Top + 20;
                 }
             }
             catch (Exception ex)
@@ -194,7 +194,7 @@ namespace SolleTec.Views
                     snapshot = new List<ToastNotification>(_openToasts);
                 }
 
-                var screen = System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea;
+                var screen = SystemParameters.WorkArea;
                 double offset = 0;
                 foreach (var toast in snapshot)
                 {
@@ -230,7 +230,7 @@ namespace SolleTec.Views
                 if (slideOut != null)
                 {
                     // Ekranın dışına çıkacak şekilde ayarla
-                    var screenWidth = System.Windows.Forms.Screen.PrimaryScreen!.WorkingArea.Right;
+                    var screenWidth = SystemParameters.WorkArea.Right;
                     var targetX = screenWidth + 50; // Ekranın dışına
                     
                     var animation = slideOut.Children[0] as System.Windows.Media.Animation.DoubleAnimation;
