@@ -132,8 +132,8 @@ namespace SolleTec.Views
                 HeroVersionRow.Visibility = Visibility.Collapsed;
             }
 
-            btnDownloadUpdates.IsEnabled = true;
-            btnDownloadUpdates.Visibility = Visibility.Visible;
+            btnDownloadUpdates.IsEnabled = !_kurulumBaslatildi;
+            btnDownloadUpdates.Visibility = _kurulumBaslatildi ? Visibility.Collapsed : Visibility.Visible;
             PopulateUpdatesList();
         }
 
