@@ -82,8 +82,9 @@ namespace SolleTec.PeldanoKatman.Cekirdek
             var hedefDosya = kayit?.Dosya?.Yol;
             if (string.IsNullOrWhiteSpace(hedefDosya)) return;
             // Files inside the cache folder are never copied, so copies and the index do not feed
-            // back into the cache.
-            if (!string.IsNullOrWhiteSpace(_klasor) && hedefDosya.StartsWith(_klasor, StringComparison.OrdinalIgnoreCase)) return;
+            // back into the cache. The folder is matched with a trailing separator, so a sibling
+            // folder whose name starts with the cache folder's name is still backed up.
+            if (!string.IsNullOrWhiteSpace(_klasor) && hedefDosya.StartsWith(_klasor.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return;
             if (!File.Exists(hedefDosya)) return;
 
             var simdi = DateTime.UtcNow;
