@@ -42,6 +42,7 @@ namespace SolleTec.Controls
             new ObservableCollection<OlayGorunum>();
         private readonly ObservableCollection<OlayGorunum> _zamanCizelgesi =
             new ObservableCollection<OlayGorunum>();
+        private int _zamanCizelgesiSurum;
         private readonly ObservableCollection<WindowsVulnerabilityFinding> _windowsVulnerabilities =
             new ObservableCollection<WindowsVulnerabilityFinding>();
 
@@ -924,7 +925,7 @@ namespace SolleTec.Controls
             try
             {
                 // Correlation details load asynchronously. If a second selection starts before the
-                // first finishes, both write to the same timeline collection.
+                // first finishes, only the later load fills the timeline.
                 await VakaDetaylariniYukleAsync(kayit.IliskiKimligi);
             }
             catch (Exception ex)
@@ -939,6 +940,7 @@ namespace SolleTec.Controls
         {
             // The pane is reset before the empty-id check, so an event without a correlation id
             // shows zeros and an empty timeline, not the previous event's case.
+            int surum = ++_zamanCizelgesiSurum;
             _zamanCizelgesi.Clear();
             txtEtkilenen.Text = "0";
             txtGeriYuklenen.Text = "0";
@@ -952,6 +954,10 @@ namespace SolleTec.Controls
 
             var olaylar = await Task.Run(() =>
                 OlayDeposu.Ornek.IliskiyeGoreGetir(iliskiKimligi));
+            if (surum != _zamanCizelgesiSurum)
+            {
+                return;
+            }
 
             // The timeline is shown newest first.
             foreach (var kayit in olaylar
@@ -971,6 +977,7 @@ namespace SolleTec.Controls
             txtGeriYuklenen.Text = "0";
             txtHatalar.Text = "-";
             panelKurtarma.Visibility = Visibility.Collapsed;
+            _zamanCizelgesiSurum++;
             _zamanCizelgesi.Clear();
         }
 
