@@ -64,8 +64,6 @@ namespace SolleTec.Views
                 }
 
                 lblStatus.Text = Localizer.Get("LogViewerStatusLoading");
-                // Cleared before the await, so a second refresh started while one is still parsing
-                // can end with both results appended to the list.
                 allLogEntries.Clear();
                 
                 // Get all log files
@@ -122,6 +120,9 @@ namespace SolleTec.Views
                     return list;
                 }).ConfigureAwait(true);
 
+                // Cleared again on the UI thread after the read, so entries added by another load
+                // that finished while this one was parsing are not kept alongside these.
+                allLogEntries.Clear();
                 allLogEntries.AddRange(parsedEntries);
 
                 lblLogCount.Text = Localizer.Format("LogViewerLogCountFormat", allLogEntries.Count);
