@@ -556,7 +556,9 @@ namespace SolleTec.Services
             {
                 if (!File.Exists(MetaPath)) return DateTime.MinValue;
                 var json = JObject.Parse(File.ReadAllText(MetaPath, Encoding.UTF8));
-                return DateTime.TryParse(json["last_update_utc"]?.ToString(), null, DateTimeStyles.AdjustToUniversal, out var dt)
+                var token = json["last_update_utc"];
+                if (token != null && token.Type == JTokenType.Date) return token.Value<DateTime>().ToUniversalTime();
+                return DateTime.TryParse(token?.ToString(), null, DateTimeStyles.AdjustToUniversal, out var dt)
                     ? dt.ToUniversalTime()
                     : DateTime.MinValue;
             }
