@@ -414,7 +414,7 @@ namespace SolleTec.Services
                         EncryptedFileName = encryptedName,
                         OriginalFileName = displayName,
                         OriginalPath = originalPath ?? sourceFilePath,
-                        QuarantinedDate = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss"),
+                        QuarantinedDate = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
                         ThreatLevel = threatLevel,
                         FileSize = 0
                     });

@@ -771,7 +771,7 @@ namespace SolleTec.EdrEdx.Altyapi
         /// </summary>
         private static string BuildIncidentId(int pid, string name, string taxonomy)
         {
-            string saat = DateTime.UtcNow.ToString("yyyyMMddHH");
+            string saat = DateTime.UtcNow.ToString("yyyyMMddHH", CultureInfo.InvariantCulture);
             string ad = (name ?? string.Empty).Trim();
             // The name is cut to 48 characters to bound the identifier length.
             if (ad.Length > 48) ad = ad.Substring(0, 48);
