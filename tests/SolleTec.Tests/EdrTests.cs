@@ -6,6 +6,7 @@ using System.Threading;
 using SolleTec.Base;
 using SolleTec.EdrEdx.Altyapi;
 using SolleTec.PeldanoKatman.Cekirdek;
+using SolleTec.Services;
 using Xunit;
 
 namespace SolleTec.Tests
@@ -84,6 +85,43 @@ namespace SolleTec.Tests
             {
                 AnomaliKuralMotoru.Ornek.Durdur();
             }
+        }
+
+        [Fact]
+        public void ProcessEndsAreNotCountedAsSightings()
+        {
+            AnomaliKuralMotoru.Ornek.Baslat();
+            try
+            {
+                int pid = Rastgele.Next(100000, 900000);
+                for (int i = 0; i < 200; i++)
+                {
+                    var bitti = Surec(pid, "schtasks.exe", null, "schtasks /create /tn gorev");
+                    bitti.OlayTuru = "SurecBitti";
+                    bitti.Taxonomy = "process.ended";
+                    OlayToplayici.Ornek.GuvenlikOlayiEkle(bitti);
+                }
+                Ekle(new OlayKaydi { OlayTuru = "DosyaOlustu" });
+                Assert.Equal(AnomaliKuralDurumu.Ogreniyor, AnomaliKuralMotoru.Ornek.DurumGetir("AAC-09"));
+            }
+            finally
+            {
+                AnomaliKuralMotoru.Ornek.Durdur();
+            }
+        }
+
+        [Fact]
+        public void RepeatedAcceptsOnALoginPortBecomeBruteForce()
+        {
+            // Every accepted connection comes from a new client port; the service port stays 3389.
+            string ip = "198.51.100." + Rastgele.Next(1, 255);
+            var kayitlar = Enumerable.Range(0, 5).Select(i => SecurityEventFactory.FromNetwork(new IpcNetworkEvent
+            {
+                Direction = "accept", LocalPort = 3389, RemoteIp = ip, RemotePort = 50000 + i, Process = "svchost.exe"
+            })).ToList();
+
+            Assert.All(kayitlar.Take(4), k => Assert.Equal("network.connection", k.Taxonomy));
+            Assert.Equal("network.bruteforce", kayitlar[4].Taxonomy);
         }
 
         [Fact]

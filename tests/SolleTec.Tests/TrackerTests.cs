@@ -1,4 +1,5 @@
 using SolleTec.Services;
+using System.IO;
 using Xunit;
 
 namespace SolleTec.Tests
@@ -21,6 +22,21 @@ namespace SolleTec.Tests
                 trackers.RemoveTrackerFromDatabase("pixel.custom.example");
                 Assert.DoesNotContain(trackers.GetAllKnownTrackers(), t => t.Domain == "pixel.custom.example");
                 Assert.DoesNotContain(trackers.LoadBlockedTrackers().Trackers, t => t.Domain == "pixel.custom.example");
+            }
+        }
+
+        [Fact]
+        public void ADamagedBlockedListIsLeftAsItIs()
+        {
+            using (new DataFolder())
+            {
+                // Cut off in the middle of a save: blocking another tracker must not write over it.
+                string path = Path.Combine(DataFolder.Root, "blocked_trackers.json");
+                const string damaged = "{\"Trackers\":[{\"Domain\":\"old.example\",\"BlockCount\":3}],\"TotalBlocked\":1";
+                File.WriteAllText(path, damaged);
+
+                Assert.False(TrackerBlockingService.Instance.BlockTracker("new.example"));
+                Assert.Equal(damaged, File.ReadAllText(path));
             }
         }
     }

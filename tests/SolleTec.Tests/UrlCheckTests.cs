@@ -58,6 +58,17 @@ namespace SolleTec.Tests
         }
 
         [Fact]
+        public void TyposquatCheckComparesTheNameBeforeTheSuffix()
+        {
+            // A Turkish second-level suffix is not the name: the site itself is compared.
+            Assert.True(Service.CheckUrl("https://www.sgk.gov.tr/").IsSafe);
+            // Digits that read as letters spell the brand exactly once normalised.
+            var homoglyph = Service.CheckUrl("https://paypa1.com/");
+            Assert.False(homoglyph.IsSafe);
+            Assert.Equal("Typosquat", homoglyph.Source);
+        }
+
+        [Fact]
         public void UserAllowListWinsOverTheSgbList()
         {
             SgbList("domain-list.txt", "bad-site.example");
@@ -87,6 +98,7 @@ namespace SolleTec.Tests
             try
             {
                 Assert.False(Service.CheckUrl("https://added-phish.example/login").IsSafe);
+                Assert.False(Service.CheckUrl("HTTPS://added-phish.example/login").IsSafe);
             }
             finally
             {
