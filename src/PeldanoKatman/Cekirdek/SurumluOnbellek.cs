@@ -82,8 +82,9 @@ namespace SolleTec.PeldanoKatman.Cekirdek
             var hedefDosya = kayit?.Dosya?.Yol;
             if (string.IsNullOrWhiteSpace(hedefDosya)) return;
             // Files inside the cache folder are never copied, so copies and the index do not feed
-            // back into the cache.
-            if (!string.IsNullOrWhiteSpace(_klasor) && hedefDosya.StartsWith(_klasor, StringComparison.OrdinalIgnoreCase)) return;
+            // back into the cache. The folder is matched with a trailing separator, so a sibling
+            // folder whose name starts with the cache folder's name is still backed up.
+            if (!string.IsNullOrWhiteSpace(_klasor) && hedefDosya.StartsWith(_klasor.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return;
             if (!File.Exists(hedefDosya)) return;
 
             var simdi = DateTime.UtcNow;
@@ -188,10 +189,10 @@ namespace SolleTec.PeldanoKatman.Cekirdek
             // extend its own 120 s mute; it ends at a fixed time unless a new burst of 25 follows.
             if (simdi < _firtinaSusturmaBitis) return true; // firtina susturmasi suruyor
             _firtinaIz[yol] = simdi;
-            // The firtina map is pruned only when its count is a multiple of 32, so stale paths
-            // older than FirtinaPenceresi stay counted until then. The count can therefore reach
-            // FirtinaDosyaEsigi (25) with entries from outside the 30 s window.
-            if ((_firtinaIz.Count & 31) == 0)
+            // The firtina map is pruned when its count is a multiple of 32 or reaches
+            // FirtinaDosyaEsigi (25), so only paths inside the 30 s window count toward the
+            // threshold.
+            if ((_firtinaIz.Count & 31) == 0 || _firtinaIz.Count >= FirtinaDosyaEsigi)
             {
                 var pencereEsik = simdi - FirtinaPenceresi;
                 foreach (var anahtar in _firtinaIz.Where(kv => kv.Value < pencereEsik).Select(kv => kv.Key).ToList())
