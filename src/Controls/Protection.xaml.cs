@@ -562,13 +562,13 @@ namespace SolleTec.Controls
                     lblFileScan.Text = Localizer.Format("ProtectionScanSummaryFormat", scanTypeDisplay, results.Count, infectedCount);
                 }
 
-                var csvLogPath2 = _scanLogPath;
-                var csvResults2 = results;
+                var csvLogPath = _scanLogPath;
+                var csvResults = results;
                 await Task.Run(() =>
                 {
-                    using var writer = new StreamWriter(csvLogPath2, false);
+                    using var writer = new StreamWriter(csvLogPath, false);
                     writer.WriteLine("FileName,Size,Path,Status,VirusLevel,ScannedAt,IsInfected,ThreatName,Engine,Detail");
-                    foreach (var r in csvResults2)
+                    foreach (var r in csvResults)
                     {
                         string filePath = r.Path ?? string.Empty;
                         string fileSize = r.Size ?? GetFormattedFileSize(filePath);

@@ -151,14 +151,14 @@ namespace SolleTec.Services
 
             lock (_lock)
             {
-                var parts = domain;
-                while (!string.IsNullOrWhiteSpace(parts))
+                var current = domain;
+                while (!string.IsNullOrWhiteSpace(current))
                 {
-                    if (_safeDomains.Contains(parts)) return true;
-                    var dot = parts.IndexOf('.');
+                    if (_safeDomains.Contains(current)) return true;
+                    var dot = current.IndexOf('.');
                     if (dot < 0) break;
-                    parts = parts.Substring(dot + 1);
-                    if (parts.Length == 0) break;
+                    current = current.Substring(dot + 1);
+                    if (current.Length == 0) break;
                 }
             }
 
@@ -209,16 +209,16 @@ namespace SolleTec.Services
 
             lock (_lock)
             {
-                var parts = domain;
-                while (!string.IsNullOrWhiteSpace(parts))
+                var current = domain;
+                while (!string.IsNullOrWhiteSpace(current))
                 {
-                    if (_threatDomains.Contains(parts))
-                        return CtiThreatMatch.Found(parts, "CTI");
+                    if (_threatDomains.Contains(current))
+                        return CtiThreatMatch.Found(current, "CTI");
 
-                    var dot = parts.IndexOf('.');
+                    var dot = current.IndexOf('.');
                     if (dot < 0) break;
-                    parts = parts.Substring(dot + 1);
-                    if (parts.Length == 0) break;
+                    current = current.Substring(dot + 1);
+                    if (current.Length == 0) break;
                 }
             }
 

@@ -15,7 +15,7 @@ namespace SolleTec.Services
     internal static class RansomIpcIstemci
     {
         /// <summary>Büyük silme ve toplu işlem isteklerine verilen süre (ms).</summary>
-        private const int ShelterSilmeTimeoutMs = 600000;
+        private const int UzunIslemTimeoutMs = 600000;
 
         // ---------------- Shelter ----------------
 
@@ -111,13 +111,13 @@ namespace SolleTec.Services
         /// instead of batching.
         /// </summary>
         public static Task<IpcShelterDeleteResult> ShelterDeleteDirAsync(string dir, CancellationToken ct)
-            => QueryAsyncLong<IpcShelterDeleteResult>("{\"komut\":\"SHELTER_DELETE_DIR\",\"dizin\":\"" + JsonEscape(dir) + "\"}", ct, ShelterSilmeTimeoutMs);
+            => QueryAsyncLong<IpcShelterDeleteResult>("{\"komut\":\"SHELTER_DELETE_DIR\",\"dizin\":\"" + JsonEscape(dir) + "\"}", ct, UzunIslemTimeoutMs);
 
         /// <summary>
         /// The flag is written as a bare JSON boolean, not a string, so it must stay unquoted.
         /// </summary>
         public static Task<IpcShelterDeleteResult> ShelterDeleteAllAsync(bool onlyRestored, CancellationToken ct)
-            => QueryAsyncLong<IpcShelterDeleteResult>("{\"komut\":\"SHELTER_DELETE_ALL\",\"sadece_geri_yuklenen\":" + (onlyRestored ? "true" : "false") + "}", ct, ShelterSilmeTimeoutMs);
+            => QueryAsyncLong<IpcShelterDeleteResult>("{\"komut\":\"SHELTER_DELETE_ALL\",\"sadece_geri_yuklenen\":" + (onlyRestored ? "true" : "false") + "}", ct, UzunIslemTimeoutMs);
 
         // ---------------- Keystore / Decrypt ----------------
 
@@ -132,7 +132,7 @@ namespace SolleTec.Services
             => QueryAsyncLong<IpcDecryptResult>("{\"komut\":\"DECRYPT_ATTEMPT_FOLDER\",\"dizin\":\"" + JsonEscape(dir) + "\"}", ct, 60000);
 
         public static Task<IpcDecryptResult> DecryptAllAsync(CancellationToken ct)
-            => QueryAsyncLong<IpcDecryptResult>("{\"komut\":\"DECRYPT_ATTEMPT_ALL\"}", ct, ShelterSilmeTimeoutMs);
+            => QueryAsyncLong<IpcDecryptResult>("{\"komut\":\"DECRYPT_ATTEMPT_ALL\"}", ct, UzunIslemTimeoutMs);
 
         public static Task<IpcDecryptAttemptResult> DecryptFileAsync(string path, CancellationToken ct)
             => QueryAsyncLong<IpcDecryptAttemptResult>("{\"komut\":\"DECRYPT_ATTEMPT\",\"yol\":\"" + JsonEscape(path) + "\"}", ct, 30000);
@@ -187,8 +187,7 @@ namespace SolleTec.Services
             string json = "{\"komut\":\"VSS_ROLLBACK\",\"hedef\":\"" + JsonEscape(hedef ?? "") + "\"}";
             // The token only stops the work from starting; once running, the send blocks until its
             // 60000 ms read timeout.
-            string txt = await Task.Run(() => KorumaServisiIstemci.GonderJsonLong(json, 60000), ct).ConfigureAwait(false);
-            return txt;
+            return await Task.Run(() => KorumaServisiIstemci.GonderJsonLong(json, 60000), ct).ConfigureAwait(false);
         }
 
         public static Task<IpcTelemetrySummary> TelemetrySummaryAsync(CancellationToken ct)

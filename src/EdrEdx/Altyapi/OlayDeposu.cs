@@ -488,10 +488,10 @@ namespace SolleTec.EdrEdx.Altyapi
 
                 // Tam okuma: dosya küçüldü / silindi / cache null / hata
                 var kayitlar = new List<OlayKaydi>();
-                long okunan2;
+                long tamOkunan;
                 try
                 {
-                    okunan2 = AralikOku(0, boyut, kayitlar);
+                    tamOkunan = AralikOku(0, boyut, kayitlar);
                 }
                 catch { return _onbellek ?? new List<OlayKaydi>(); }
 
@@ -505,7 +505,7 @@ namespace SolleTec.EdrEdx.Altyapi
                 }
 
                 _onbellek = kayitlar;
-                _onbellekKonum = okunan2;
+                _onbellekKonum = tamOkunan;
                 _onbellekDamgasi = damga;
                 _onbellekBoyutu = boyut;
                 return _onbellek;
