@@ -12,7 +12,6 @@ using System.Globalization;
 using System.Linq;
 using System.Management;
 using System.IO;
-using system = System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -11,7 +11,6 @@ using SolleTec.Models;
 using SolleTec.Services;
 using System;
 using System.Windows;
-using SystemLogLevel = SolleTec.Services.LogLevel;
 
 namespace SolleTec.Services
 {

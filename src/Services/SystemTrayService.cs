@@ -23,11 +23,8 @@ using WpfFontWeights = System.Windows.FontWeights;
 using WpfBrush = System.Windows.Media.Brush;
 using WpfVisualTreeHelper = System.Windows.Media.VisualTreeHelper;
 using WpfPanel = System.Windows.Controls.Panel;
-using WinFormsColorTranslator = System.Drawing.ColorTranslator;
 using WinFormsScreen = System.Windows.Forms.Screen;
-using WinFormsColor = System.Drawing.Color;
-using WinFormsIcon = System.Drawing.Icon;
-using WinFormsSystemIcons = System.Drawing.SystemIcons;
+using DrawingIcon = System.Drawing.Icon;
 using WinFormsNotifyIcon = System.Windows.Forms.NotifyIcon;
 using WinFormsContextMenuStrip = System.Windows.Forms.ContextMenuStrip;
 using WinFormsToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
@@ -141,12 +138,12 @@ namespace SolleTec.Services
                 // assembly file instead.
                 if (File.Exists(iconPath))
                 {
-                    _notifyIcon.Icon = new WinFormsIcon(iconPath);
+                    _notifyIcon.Icon = new DrawingIcon(iconPath);
                 }
                 else
                 {
                     // Fallback to executable icon if custom icon not found
-                    _notifyIcon.Icon = WinFormsIcon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
+                    _notifyIcon.Icon = DrawingIcon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
                 }
 
                 // Wire up events
