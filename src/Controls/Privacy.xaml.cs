@@ -193,30 +193,28 @@ namespace SolleTec.Controls
                     existingStats.RealTimeProtectionEnabled = settings.RealTimeProtection;
                 }
 
-                var currentStats = existingStats;
-
                 // Gerçek zamanlı koruma durumunu güncelle
-                if (currentStats.RealTimeProtectionEnabled != settings.RealTimeProtection)
+                if (existingStats.RealTimeProtectionEnabled != settings.RealTimeProtection)
                 {
-                    currentStats.RealTimeProtectionEnabled = settings.RealTimeProtection;
-                    File.WriteAllText(statsFilePath, JsonConvert.SerializeObject(currentStats));
+                    existingStats.RealTimeProtectionEnabled = settings.RealTimeProtection;
+                    File.WriteAllText(statsFilePath, JsonConvert.SerializeObject(existingStats));
                 }
 
                 // UI'yi güncelle
                 if (lblScannedObjects != null)
-                    lblScannedObjects.Text = currentStats.ScannedObjects.ToString("N0");
+                    lblScannedObjects.Text = existingStats.ScannedObjects.ToString("N0");
                 if (lblDetectedTreats != null)
-                    lblDetectedTreats.Text = currentStats.DetectedThreats.ToString("N0");
+                    lblDetectedTreats.Text = existingStats.DetectedThreats.ToString("N0");
                 if (lblMovedToQuarantine != null)
-                    lblMovedToQuarantine.Text = currentStats.MovedToQuarantine.ToString("N0");
+                    lblMovedToQuarantine.Text = existingStats.MovedToQuarantine.ToString("N0");
                 if (lblDeletedTreats != null)
-                    lblDeletedTreats.Text = currentStats.DeletedThreats.ToString("N0");
+                    lblDeletedTreats.Text = existingStats.DeletedThreats.ToString("N0");
 
                 // Koruma toggle'ının durumunu ayarla
                 _isUpdating = true;
                 if (rbtnRealTimeProtection != null)
                 {
-                    rbtnRealTimeProtection.IsChecked = currentStats.RealTimeProtectionEnabled;
+                    rbtnRealTimeProtection.IsChecked = existingStats.RealTimeProtectionEnabled;
                 }
                 _isUpdating = false;
 

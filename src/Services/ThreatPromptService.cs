@@ -136,7 +136,7 @@ namespace SolleTec.Services
             if (dispatcher.CheckAccess())
                 action();
             else
-                dispatcher.BeginInvoke((Delegate)action, System.Windows.Threading.DispatcherPriority.Normal);
+                dispatcher.BeginInvoke(action, System.Windows.Threading.DispatcherPriority.Normal);
         }
 
         private static void LogPollError(Exception ex)

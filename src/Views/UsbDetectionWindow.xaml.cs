@@ -236,7 +236,7 @@ namespace SolleTec.Views
                 var results = await scanner.ScanStreamingAsync(usbPath, progress, _scanCts.Token, "USB Scan");
 
                 // Final UI update with stats (scanner already finished, so read stored values)
-                int totalScanned = (int)Math.Max(_lastFilesScanned, Math.Max(_lastFilesEnumerated, results.Count));
+                int totalScanned = Math.Max(_lastFilesScanned, Math.Max(_lastFilesEnumerated, results.Count));
                 int threatsFound = _lastThreatsFound;
 
                 Dispatcher.Invoke(() =>

@@ -81,7 +81,7 @@ namespace SolleTec.PeldanoKatman.Cekirdek
                 string komut = null;
                 if (kayit.EkAlanlar != null) kayit.EkAlanlar.TryGetValue("KomutSatiri", out komut);
                 if (SaldiriZinciriMotoru.ShadowCopySilmeKomutuMu(komut))
-                    agirlik = 50;
+                    agirlik = AgirlikGolgeKopyaSilme;
                 else
                 {
                     string kabuk;
