@@ -11,9 +11,9 @@ using SolleTec.Services;
 
 namespace SolleTec.EdrEdx.Altyapi
 {
-    //  Faz 1 taksonomi / durum / risk / önem eşlemesi (F1D3)
+    //  Taksonomi / durum / risk / önem eşlemesi
 
-    /// <summary>Olay kaydı üretirken konsola yığılmasın diye Faz 1 varsayılanlarını tek noktada doldurur.</summary>
+    /// <summary>Olay kaydı üretirken konsola yığılmasın diye varsayılanları tek noktada doldurur.</summary>
     internal static class SecurityEventFactory
     {
         /// <summary>
@@ -48,7 +48,7 @@ namespace SolleTec.EdrEdx.Altyapi
                 || string.Equals(k.Taxonomy, "agent.health", StringComparison.Ordinal);
         }
 
-        /// <summary>Native bağlantıyla tutarlı Faz 1 tarih anahtarı: yyyy-MM-ddTHH:mm:ssZ (UTC, saniye).</summary>
+        /// <summary>Native bağlantıyla tutarlı tarih anahtarı: yyyy-MM-ddTHH:mm:ssZ (UTC, saniye).</summary>
         internal static string AgOlayKimligi(long ts, int pid, string surec, string uzakIp, int uzakPort)
         {
             // The timestamp is truncated to whole UTC seconds, so two connections in the same
@@ -741,7 +741,7 @@ namespace SolleTec.EdrEdx.Altyapi
                 kayit.EkAlanlar["mitre"] = kayit.Mitre;
         }
 
-        // ---------- Faz 2: incident kimliği + deterministik ID ----------
+        // ---------- Incident kimliği + deterministik ID ----------
         private static string BuildContainmentEventId(IpcContainmentEvent evt, DateTime zamanUtc)
         {
             // The fields are hashed in a fixed order. Changing the order or the set of fields
@@ -793,7 +793,7 @@ namespace SolleTec.EdrEdx.Altyapi
         }
     }
 
-    /// <summary>Olay Merkezi başlık özet metrikleri (F1D3).</summary>
+    /// <summary>Olay Merkezi başlık özet metrikleri.</summary>
     public sealed class OlayOzetIstatistik
     {
         public int BugunToplam { get; set; }
