@@ -181,13 +181,7 @@ namespace SolleTec.Services
         {
             try
             {
-                if (File.Exists(_blockedTrackersPath))
-                {
-                    var json = File.ReadAllText(_blockedTrackersPath);
-                    // Returns null if the file holds the JSON literal null; callers then
-                    // dereference .Trackers.
-                    return JsonConvert.DeserializeObject<BlockedTrackersList>(json);
-                }
+                return ReadBlockedTrackersOrThrow();
             }
             catch (Exception ex)
             {
@@ -205,6 +199,8 @@ namespace SolleTec.Services
             }
 
             var json = File.ReadAllText(_blockedTrackersPath);
+            // Returns null if the file holds the JSON literal null; callers then
+            // dereference .Trackers.
             return JsonConvert.DeserializeObject<BlockedTrackersList>(json);
         }
 
