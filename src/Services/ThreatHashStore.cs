@@ -157,6 +157,7 @@ namespace SolleTec.Services
 
             var remaining = new List<string>();
             var index = 0;
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo iptal = null;
             foreach (var line in lines)
             {
                 index++;
@@ -204,18 +205,14 @@ namespace SolleTec.Services
                         }
                     }
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException ex)
                 {
                     // The cancelled line and every unsent line after it go back to the queue
-                    // along with earlier failures, then the processing file is removed.
+                    // along with earlier failures; the cancellation is rethrown once they are
+                    // written and the processing file is removed.
                     remaining.AddRange(lines.Skip(index - 1));
-                    lock (Sync)
-                    {
-                        Directory.CreateDirectory(Path.GetDirectoryName(PendingServerQueuePath));
-                        File.AppendAllText(PendingServerQueuePath, string.Join(Environment.NewLine, remaining) + Environment.NewLine);
-                    }
-                    TryDeleteFile(processingPath);
-                    throw;
+                    iptal = System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex);
+                    break;
                 }
                 catch (Exception ex)
                 {
@@ -236,6 +233,7 @@ namespace SolleTec.Services
                 }
             }
             TryDeleteFile(processingPath);
+            iptal?.Throw();
         }
 
         /// <summary>
