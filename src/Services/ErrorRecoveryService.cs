@@ -191,14 +191,15 @@ namespace SolleTec.Services
             try
             {
                 // The exception message is used as the path text, so matching depends on message
-                // wording and display language. A message naming "settings" resets all settings.
+                // wording and display language. Settings are reset only when the missing file is
+                // the settings file itself.
                 var missingPath = exception.Message;
 
                 if (missingPath.Contains("rules") || missingPath.Contains("malware"))
                 {
                     LoggingService.LogWarning("Kural dizini eksik - tarama sinirli olabilir", "ErrorRecovery");
                 }
-                else if (missingPath.Contains("settings"))
+                else if (string.Equals((exception as FileNotFoundException)?.FileName, SettingsService.SettingsFilePath, StringComparison.OrdinalIgnoreCase))
                 {
                     LoggingService.LogWarning("Settings file missing - using defaults", "ErrorRecovery");
                     SettingsManager.ResetToDefaults();

@@ -220,11 +220,22 @@ namespace SolleTec.Services
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // Searches subfolders too and takes the first file found; an empty string means
-                // nothing has arrived yet.
+                // nothing has arrived yet. The copy holds the file open until its last byte is
+                // written, so the file is only returned once it can be opened alone.
                 string copiedFile = Directory.EnumerateFiles(targetFolder, "*", SearchOption.AllDirectories).FirstOrDefault();
                 if (!string.IsNullOrWhiteSpace(copiedFile))
                 {
-                    return copiedFile;
+                    try
+                    {
+                        using (new FileStream(copiedFile, FileMode.Open, FileAccess.Read, FileShare.None))
+                        {
+                        }
+
+                        return copiedFile;
+                    }
+                    catch (IOException)
+                    {
+                    }
                 }
 
                 Thread.Sleep(250);

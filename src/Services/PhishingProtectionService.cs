@@ -867,19 +867,25 @@ namespace SolleTec.Services
             }
 
             var parts = host.Split('.');
-            if (parts.Length <= 2)
+            // An IPv4 address is kept whole; its last octets are not a domain.
+            if (parts.Length <= 2 || System.Net.IPAddress.TryParse(host, out _))
             {
                 return host;
             }
 
             var tail = string.Join(".", parts.Skip(parts.Length - 2));
-            // Only these Turkish suffixes keep three labels. "a.b.co.uk" reduces to "co.uk".
+            // These Turkish suffixes, and a country code under a generic second label such as
+            // "co.uk" or "com.au", keep three labels: "a.b.co.uk" reduces to "b.co.uk".
             var twoPartTlds = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
                 "com.tr", "net.tr", "org.tr", "gov.tr", "edu.tr", "k12.tr"
             };
+            var genericSecondLabels = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+            {
+                "co", "com", "net", "org", "gov", "edu", "ac"
+            };
 
-            if (twoPartTlds.Contains(tail))
+            if (twoPartTlds.Contains(tail) || (parts[parts.Length - 1].Length == 2 && genericSecondLabels.Contains(parts[parts.Length - 2])))
             {
                 // "mail.isbank.com.tr" becomes "isbank.com.tr".
                 return string.Join(".", parts.Skip(parts.Length - 3));

@@ -259,7 +259,8 @@ namespace SolleTec.Services
             {
             }
             Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Peldano"));
-            Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PeldanoAV"));
+            // The per-user LocalApplicationData\PeldanoAV folder is left out: any program the user
+            // runs can write there.
             Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Peldano"));
             Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Peldano"));
             return roots;

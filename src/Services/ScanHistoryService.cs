@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using Newtonsoft.Json;
 
 namespace SolleTec.Services
@@ -309,11 +311,33 @@ namespace SolleTec.Services
                     File.Replace(tempPath, HistoryDbPath, HistoryDbPath + ".bak");
                 else
                     File.Move(tempPath, HistoryDbPath);
+                // Every user profile saves to these shared files, so the Users group may change
+                // them; File.Replace keeps the rule on the file that takes the main file's place.
+                AllowUsersToModify(HistoryDbPath);
+                AllowUsersToModify(HistoryDbPath + ".bak");
             }
             catch (Exception ex)
             {
                 LoggingService.LogError($"Failed to save scan history: {ex.Message}", "ScanHistoryService", ex);
             }
+        }
+
+        /// <summary>
+        /// Only the file's owner or an administrator can add the rule; for anyone else, or for a
+        /// missing file, the rights stay as they are.
+        /// </summary>
+        private static void AllowUsersToModify(string path)
+        {
+            try
+            {
+                var security = File.GetAccessControl(path);
+                security.AddAccessRule(new FileSystemAccessRule(
+                    new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+                    FileSystemRights.Modify,
+                    AccessControlType.Allow));
+                File.SetAccessControl(path, security);
+            }
+            catch { }
         }
     }
 

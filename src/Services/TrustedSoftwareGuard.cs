@@ -239,7 +239,8 @@ namespace SolleTec.Services
 					AddRoot(roots, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Peldano"));
 					AddRoot(roots, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Peldano"));
 					AddRoot(roots, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Peldano"));
-					AddRoot(roots, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PeldanoAV"));
+					// The per-user LocalApplicationData\PeldanoAV folder is no root: any program the user
+					// runs can write there.
 				}
 				catch { }
 				_ownRoots = roots;

@@ -39,6 +39,22 @@ namespace SolleTec.Tests
         }
 
         [Fact]
+        public void OnlyTheMissingSettingsFileItselfResetsTheSettings()
+        {
+            using (new TestEnvironment())
+            {
+                SettingsManager.Update(s => s.GameMode = true);
+                ErrorRecoveryService.Instance.ExecuteWithRecovery<bool>(
+                    () => throw new FileNotFoundException("Could not find file 'mail_settings.xml'.", "mail_settings.xml"), "Mail");
+                Assert.True(SettingsManager.Load().GameMode);
+
+                ErrorRecoveryService.Instance.ExecuteWithRecovery<bool>(
+                    () => throw new FileNotFoundException("Could not find file.", SettingsService.SettingsFilePath), "Settings");
+                Assert.False(SettingsManager.Load().GameMode);
+            }
+        }
+
+        [Fact]
         public void HandleCrashWritesAReportThatTheStatisticsCount()
         {
             string reports = AppPaths.GetDataDirectoryPath("crash_reports");

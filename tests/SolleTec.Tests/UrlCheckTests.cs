@@ -92,6 +92,18 @@ namespace SolleTec.Tests
         }
 
         [Fact]
+        public void BlockingASiteUnderACountrySuffixOrAnAddressBlocksThatSiteAlone()
+        {
+            Assert.True(Service.BlockUrl("https://shop.blocked.co.uk/cart", "test"));
+            Assert.True(Service.BlockUrl("http://192.168.1.10/admin", "test"));
+
+            Assert.False(Service.CheckUrl("https://blocked.co.uk/").IsSafe);
+            Assert.True(Service.CheckUrl("https://other.co.uk/").IsSafe);
+            Assert.False(Service.CheckUrl("http://192.168.1.10/").IsSafe);
+            Assert.True(Service.CheckUrl("http://10.0.1.10/").IsSafe);
+        }
+
+        [Fact]
         public void DomainAddedToThePhishingListIsBlocked()
         {
             Service.AddPhishingDomain("added-phish.example");
