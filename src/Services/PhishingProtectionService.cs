@@ -384,15 +384,18 @@ namespace SolleTec.Services
                 int distReg = Levenshtein(normRegistered, brandLower);
                 // Levenshtein mesafesi — siradan domain etiketine karsi da kontrol et
                 int distLabel = Levenshtein(normLabel, brandLabel);
-                // A label match needs 1–2 edits, a label of at least 3 characters, and a length
-                // gap of at most 2. This keeps short labels from matching every short brand:
-                // "gogle" against "google" passes with distance 1.
-                bool nearBrand = (distLabel >= 1 || normLabel != rawLabel) && distLabel <= 2 && normLabel.Length >= 3
-                    && Math.Abs(normLabel.Length - brandLabel.Length) <= 2;
-                // The registered-name route needs at least 5 characters, and the same 1–2 edit
-                // window. A homoglyph spelling such as "paypa1.com", which normalizes to
-                // "paypal.com" at distance 0, also matches through this route.
-                bool nearRegistered = (distReg >= 1 || normRegistered != registered) && distReg <= 2 && normRegistered.Length >= 5
+                // The edit window is 1 for a brand name under six letters and 2 from six on; two
+                // edits on a three-letter name would match almost any three-letter name.
+                int maxEdits = brandLabel.Length >= 6 ? 2 : 1;
+                // A label match needs 1–2 edits, a label of at least 3 characters, a brand name of
+                // at least 4, and a length gap of at most 2. This keeps short labels from matching
+                // every short brand: "gogle" against "google" passes with distance 1.
+                bool nearBrand = (distLabel >= 1 || normLabel != rawLabel) && distLabel <= maxEdits && normLabel.Length >= 3
+                    && brandLabel.Length >= 4 && Math.Abs(normLabel.Length - brandLabel.Length) <= 2;
+                // The registered-name route needs at least 5 characters, and the same edit window.
+                // A homoglyph spelling such as "paypa1.com", which normalizes to "paypal.com" at
+                // distance 0, also matches through this route.
+                bool nearRegistered = (distReg >= 1 || normRegistered != registered) && distReg <= maxEdits && normRegistered.Length >= 5
                     && Math.Abs(normRegistered.Length - brandLower.Length) <= 2;
                 if (!(nearBrand || nearRegistered)) continue;
                 // When both routes match, the label distance is preferred.

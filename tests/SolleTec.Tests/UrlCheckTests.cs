@@ -62,6 +62,10 @@ namespace SolleTec.Tests
         {
             // A Turkish second-level suffix is not the name: the site itself is compared.
             Assert.True(Service.CheckUrl("https://www.sgk.gov.tr/").IsSafe);
+            // Two edits on a short brand name are no near miss, by the name or the whole domain.
+            Assert.True(Service.CheckUrl("https://eokul.meb.gov.tr/").IsSafe);
+            Assert.True(Service.CheckUrl("https://www.hp.com/").IsSafe);
+            Assert.True(Service.CheckUrl("http://192.168.178.1/").IsSafe);
             // Digits that read as letters spell the brand exactly once normalised.
             var homoglyph = Service.CheckUrl("https://paypa1.com/");
             Assert.False(homoglyph.IsSafe);
